@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using System.Net.Sockets;
-using Onity.HT24;
 using Websocket.Client;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Logging;
@@ -26,7 +25,6 @@ using NLog;
 using AspNetCoreVueStarter.Models;
 using SQLite;
 using Jose;
-using ESCPOS_NET.Emitters;
 using System.Text;
 using System.Security.Cryptography;
 using System.Net;
@@ -100,10 +98,14 @@ public class Startup
 
         // FullMutex serialises access so this one connection can be shared as a singleton across
         // request threads; the third argument stores DateTime values as ticks.
-        SQLiteConnection Db = new SQLite.SQLiteConnection(DB_FINAL, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex, true);
+        bool firstStart = !File.Exists(DB_FINAL);
+        SQLiteConnection Db = new SQLite.SQLiteConnection(DB_FINAL, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true);
         // CreateTable creates each table if it is absent and keeps the rows of an existing one.
         Db.CreateTable<Token>();
         Db.CreateTable<User>();
+        if (firstStart)
+            InitDb(Db);
+        App.Db = Db;
 
         services.AddSingleton(Db);
         _logger.Info("DB ready. Used db file: " + DB_FINAL);
@@ -138,7 +140,7 @@ public class Startup
             { "id", tokenId },
             { "uid", 1 }
         };
-        var token = CreateToken(dict);
+        var token = SyteDor.Controllers.BaseController.CreateToken(dict);
         var row = new Token()
         {
             Id = tokenId,

@@ -66,7 +66,7 @@ namespace SyteDor.Controllers
                 {
                     using (Stream stream = myWebClient.OpenRead(@from))
                     {
-                        using (Stream file = File.Create(destination))
+                        using (Stream file = System.IO.File.Create(destination))
                         {
                             stream.CopyTo(file);
                         }
@@ -85,7 +85,7 @@ namespace SyteDor.Controllers
             publicVersion.Load(destination);
             var publicVersionNode = publicVersion.DocumentElement.SelectSingleNode("/item/version");
             var publicVersionString = publicVersionNode.InnerText;
-            File.Delete(destination);
+            System.IO.File.Delete(destination);
             var latest_version = new Version(publicVersionString);
             res.LatestVersion = latest_version.ToString();
             var comparison_result = latest_version.CompareTo(installed_agent_version);

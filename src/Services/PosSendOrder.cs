@@ -10,8 +10,6 @@ using System.Drawing;
 using System.Printing;
 using System.Threading;
 using System.IO;
-using ESCPOS_NET.Emitters;
-using ESCPOS_NET;
 
 namespace SyteDor.Services
 {
@@ -128,6 +126,10 @@ namespace SyteDor.Services
             printDocument1.DefaultPageSettings.PaperSize = new PaperSize("Custom " + req.PaperWidth + " x " + req.PaperHeight + " mm",
             (int)Math.Round(Math.Ceiling(req.PaperWidth / 10f / 2.54 * 100d) / 10d) * 10,
             (int)Math.Round(Math.Ceiling(req.PaperHeight / 10f / 2.54 * 100d) / 10d) * 10);
+            // Continuous paper keeps the queue's own paper length: a page of no height prints
+            // nothing.
+            if (req.PaperHeight == 0)
+                printDocument1.DefaultPageSettings.PaperSize.Height = printDocument1.PrinterSettings.DefaultPageSettings.PaperSize.Height;
 
             // The static row cursor must be reset before Print. The page handler resumes the row
             // loop from this value on each following page.
