@@ -34,6 +34,13 @@ namespace SyteDor.Controllers
         public string Time { get; set; }
     }
 
+    public class PrintBillItemRequest
+    {
+        public int Qty { get; set; }
+        public string Name { get; set; }
+        public string Amount { get; set; }
+    }
+
     public class PrintBillRequest : PrintRequest
     {
         public PrinterType PrinterType { get; set; }

@@ -47,7 +47,7 @@ namespace SyteDor.Controllers
             var payload = new Dictionary<string, object>
             {
                 { "id", token_id },
-                { "uid", HttpContext.Items["user_id"]}
+                { "uid", request_token["uid"] }
             };
             var token = CreateToken(payload);
             var newToken = new Token
