@@ -116,7 +116,7 @@ namespace SyteDor.Services
             if (Startup.PrintToFile) {
                 printDocument1.PrinterSettings.PrinterName = Startup.PrintToFilePrinterName;
                 printDocument1.PrinterSettings.PrintToFile = true;
-                printDocument1.PrinterSettings.PrintFileName = $"{Startup.PrintToFileOutput}\\{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps";
+                printDocument1.PrinterSettings.PrintFileName = Path.Combine(Startup.PrintToFileOutput, $"{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps");
             }
 
             // PaperSize takes hundredths of an inch, so millimetres are converted and rounded up
@@ -393,12 +393,20 @@ namespace SyteDor.Services
             bool inSection = false;
             int startSectionCounter = -1;
             int startDrawPageRow = 0;
+            bool resumeInSection = false;
+            int resumeSectionCounter = -1;
 
             // First pass over all rows. It finds each column's width per section so that every
             // page uses the same widths. This loop uses its own local i and leaves the static
             // cursor untouched.
             for (int i = 0; i < req.Rows.Count; i++)
             {
+                // The section state at the row this page resumes at.
+                if (i == PosSendOrder.i)
+                {
+                    resumeInSection = inSection;
+                    resumeSectionCounter = startSectionCounter;
+                }
                 Row row = req.Rows[i];
                 if (row.cols is not null && row.cols.Count > 0)
                 {
@@ -455,13 +463,13 @@ namespace SyteDor.Services
 
             // Second pass: drawing. It resumes at the static i, which is the row that did not fit
             // on the previous page.
-            inSection = false;
-            startSectionCounter = -1;
+            inSection = resumeInSection;
+            startSectionCounter = resumeSectionCounter;
 
-            for (i = 0; i < req.Rows.Count; i++)
+            for (; i < req.Rows.Count; i++)
             {
                 Row row = req.Rows[i];
-                bool underline = false;
+                bool underline = row.cols is not null && row.cols.Any(c => c.undl);
 
                 float yy = 0;
                 float lineOffset = req.LineOffset;
@@ -662,7 +670,7 @@ namespace SyteDor.Services
             if (Startup.PrintToFile) {
                 printDocument1.PrinterSettings.PrinterName = Startup.PrintToFilePrinterName;
                 printDocument1.PrinterSettings.PrintToFile = true;
-                printDocument1.PrinterSettings.PrintFileName = $"{Startup.PrintToFileOutput}\\{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps";
+                printDocument1.PrinterSettings.PrintFileName = Path.Combine(Startup.PrintToFileOutput, $"{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps");
             }
 
             printDocument1.PrintPage += new PrintPageEventHandler((sender, e) => {
