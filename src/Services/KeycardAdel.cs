@@ -61,9 +61,10 @@ namespace SyteDor.Services
             var parsedGuestName = rgx.Replace(request.GuestName, string.Empty).Trim();
 
             var r = new KeyCardResponse() { Success = true, Str = request.Str };
-            TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort);
+            TcpClient client = null;
             try
             {
+                client = new TcpClient(request.DeviceIP, request.DevicePort);
                 // Linger on with a zero timeout resets the connection on close instead of waiting
                 // in TIME_WAIT.
                 LingerOption lingerOption = new LingerOption(true, 0);
@@ -75,9 +76,8 @@ namespace SyteDor.Services
                 client.LingerState = lingerOption;
 
                 string checkin = "G";
-                // An empty CheckinCode falls back to command "G". A null one is not empty, so it
-                // is concatenated as nothing, which drops the command letter.
-                if (request.CheckinCode != "") { checkin = request.CheckinCode; }
+                // An empty or missing CheckinCode falls back to command "G".
+                if (!string.IsNullOrEmpty(request.CheckinCode)) { checkin = request.CheckinCode; }
 
                 NetworkStream stream = client.GetStream();
 
@@ -165,9 +165,10 @@ namespace SyteDor.Services
             byte[] pipe = new byte[] { 0x7C };
 
             var r = new KeyCardReadResponse() { Success = true, Str = request.Str };
-            TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort);
+            TcpClient client = null;
             try
             {
+                client = new TcpClient(request.DeviceIP, request.DevicePort);
                 LingerOption lingerOption = new LingerOption(true, 0);
                 client.ReceiveTimeout = 5000;
                 client.SendTimeout = 5000;
@@ -316,9 +317,10 @@ namespace SyteDor.Services
             byte[] pipe = new byte[] { 0x7C };
 
             var r = new KeyCardReadResponse() { Success = true, Str = request.Str };
-            TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort);
+            TcpClient client = null;
             try
             {
+                client = new TcpClient(request.DeviceIP, request.DevicePort);
                 LingerOption lingerOption = new LingerOption(true, 0);
                 client.ReceiveTimeout = 5000;
                 client.SendTimeout = 5000;

@@ -63,9 +63,10 @@ namespace SyteDor.Services
                 Str = request.Str
             };
 
-            TcpClient tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
+            TcpClient tcpClient = null;
             try
             {
+                tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
                 // Linger on with a zero timeout makes Close reset the connection at once instead
                 // of waiting, so the encoder gets no graceful shutdown.
                 LingerOption lingerOption = new LingerOption(true, 0);
@@ -165,9 +166,10 @@ namespace SyteDor.Services
                 Str = request.Str
             };
 
-            TcpClient tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
+            TcpClient tcpClient = null;
             try
             {
+                tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
                 LingerOption lingerOption = new LingerOption(true, 0);
                 tcpClient.ReceiveTimeout = 0;
                 tcpClient.SendTimeout = 5000;
@@ -346,9 +348,10 @@ namespace SyteDor.Services
                 Str = request.Str
             };
 
-            TcpClient tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
+            TcpClient tcpClient = null;
             try
             {
+                tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
                 LingerOption lingerOption = new LingerOption(true, 0);
                 tcpClient.ReceiveTimeout = 0;
                 tcpClient.SendTimeout = 5000;

@@ -231,7 +231,7 @@ namespace SyteDor.Services
             var response = new KeyCardResponse { Success = true, Message = receivedData };
 
             // Parsing based on the received response format
-            if (receivedData.StartsWith("000000") || (receivedData.StartsWith("0") || receivedData.StartsWith("00")) && receivedData.IndexOf('|', 0) < 0)
+            if (receivedData.StartsWith("000000") || receivedData == "0" || receivedData == "00")
             {
                 response.Success = true;
                 response.Message = "Operation successful.";
@@ -356,9 +356,8 @@ namespace SyteDor.Services
             }
 
             int endIndex = data.IndexOf('|', index);
-            // An empty field, where the next '|' comes straight after the name, gives the rest of
-            // the string instead of an empty value.
-            return endIndex > index ? data.Substring(index, endIndex - index) : data.Substring(index);
+            // An empty field, where the next '|' comes straight after the name, gives "".
+            return endIndex >= index ? data.Substring(index, endIndex - index) : data.Substring(index);
         }
 
         private static DateTime ParseDate(string dateString)
