@@ -248,7 +248,7 @@ namespace SyteDor.WSHandlerV2
                     // The new token is written back into elnetix-config.json so that a restart
                     // starts with it. Other keys in the file are kept as they were.
                     string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-                    string configPath = baseDir + "\\elnetix-config.json";
+                    string configPath = Path.Combine(baseDir, "elnetix-config.json");
                     string json = File.ReadAllText(configPath);
                     dynamic obj = JsonConvert.DeserializeObject(json);
                     PmsBackendData pmsJson = resp.Data[0];
