@@ -27,12 +27,17 @@ namespace SyteDor.Tests
             _client = app.CreateClient();
         }
 
+        private static async Task<PrintResponse> Send(HttpClient client, string route, object request)
+        {
+            var response = await client.PostAsJsonAsync("/api/printer/" + route, request);
+            return await response.Content.ReadFromJsonAsync<PrintResponse>();
+        }
+
         private async Task<(string Text, int Pages)> Print(string route, object request)
         {
             return await Pdf.Printed(async () =>
             {
-                var response = await _client.PostAsJsonAsync("/api/printer/" + route, request);
-                var result = await response.Content.ReadFromJsonAsync<PrintResponse>();
+                var result = await Send(_client, route, request);
                 Assert.True(result.Success, result.Message);
             });
         }
@@ -183,8 +188,7 @@ namespace SyteDor.Tests
             })));
             try
             {
-                var response = await app.CreateClient().PostAsJsonAsync("/api/printer/pos-send-order", Ticket(false, 0, null));
-                Assert.True((await response.Content.ReadFromJsonAsync<PrintResponse>()).Success);
+                Assert.True((await Send(app.CreateClient(), "pos-send-order", Ticket(false, 0, null))).Success);
             }
             finally
             {
@@ -200,8 +204,7 @@ namespace SyteDor.Tests
         [Fact]
         public async Task UnknownPrinterFails()
         {
-            var response = await _client.PostAsJsonAsync("/api/printer/pos-send-order", new { PrinterName = "NoSuchQueue", PaperWidth = 80, Orders = new object[0] });
-            var result = await response.Content.ReadFromJsonAsync<PrintResponse>();
+            var result = await Send(_client, "pos-send-order", new { PrinterName = "NoSuchQueue", PaperWidth = 80, Orders = new object[0] });
 
             Assert.False(result.Success);
             Assert.False(string.IsNullOrEmpty(result.Message));
