@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
@@ -114,7 +115,7 @@ namespace SyteDor.Tests
                 new Row { cols = new List<Col> { new Col { txt = "Qty", bld = true }, new Col { txt = "Item", bld = true, undl = true } } }
             };
             for (int n = 1; n <= 40; n++)
-                rows.Add(new Row { cols = new List<Col> { new Col { txt = n.ToString() }, new Col { txt = $"Dish number {n}" } } });
+                rows.Add(new Row { cols = new List<Col> { new Col { txt = $"{n}x" }, new Col { txt = $"Dish number {n} with rice, egg and a name long enough to wrap" } } });
             rows.Add(new Row { cols = new List<Col> { new Col { type = "end-section" } } });
             rows.Add(new Row());
             rows.Add(Cells("Served by", "ana"));
@@ -122,9 +123,25 @@ namespace SyteDor.Tests
             var (text, pages) = await Print("pos-send-order", new { PrinterName = "PDF", PaperWidth = 80, PaperHeight = 100, MarginTop = 5, MarginBottom = 5, MarginLeft = 5, MarginRight = 5, Rows = rows });
 
             Assert.True(pages > 1);
+            // A row that does not fit goes whole to the next page: each cell stands exactly once.
             for (int n = 1; n <= 40; n++)
-                Assert.Contains($"Dish number {n}\n", text);
+            {
+                Assert.Single(Regex.Matches(text, $@"\b{n}x\b"));
+                Assert.Single(Regex.Matches(text, $"Dish number {n} "));
+            }
             Assert.Contains("Served by", text);
+        }
+
+        [Fact]
+        public async Task NowrapCellLeavesLaterCellsWrapping()
+        {
+            string wrapped = "Second row has a long left aligned text that should wrap onto several lines because it is long";
+            var rows = new List<Row> { Cells("First row left cell forced to one line and cut off here"), Cells(wrapped), Cells("END") };
+            rows[0].cols[0].nowrap = true;
+
+            var (text, _) = await Print("pos-send-order", new { PrinterName = "PDF", PaperWidth = 80, MarginLeft = 5, MarginRight = 5, Rows = rows });
+
+            Assert.Contains(wrapped, Regex.Replace(text, @"\s+", " "));
         }
 
         [Fact]
@@ -180,7 +197,7 @@ namespace SyteDor.Tests
         [Fact]
         public async Task PrintToFileWritesAPostScriptFile()
         {
-            string folder = Directory.CreateTempSubdirectory().FullName;
+            string folder = Path.Combine(Directory.CreateTempSubdirectory().FullName, "PrintOutput");
             using var app = _app.WithWebHostBuilder(b => b.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["PrintToFile"] = "true",

@@ -117,6 +117,8 @@ namespace SyteDor.Services
                 printDocument1.PrinterSettings.PrinterName = Startup.PrintToFilePrinterName;
                 printDocument1.PrinterSettings.PrintToFile = true;
                 printDocument1.PrinterSettings.PrintFileName = Path.Combine(Startup.PrintToFileOutput, $"{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps");
+                // The print file is not written into a folder that is not there.
+                Directory.CreateDirectory(Startup.PrintToFileOutput);
             }
 
             // PaperSize takes hundredths of an inch, so millimetres are converted and rounded up
@@ -494,6 +496,7 @@ namespace SyteDor.Services
                     }
 
                     float maxColWhenWrap = 0f;
+                    var cells = new List<(string Text, Font Font, RectangleF Area, StringFormat Format)>();
 
                     if (inSection)
                     {
@@ -570,30 +573,33 @@ namespace SyteDor.Services
                             yy = textHeight;
                         }
 
-                        // A nowrap cell is forced to one line and ends in an ellipsis. It also
-                        // resets the row height to one line.
+                        // A nowrap cell is forced to one line and ends in an ellipsis, on its own
+                        // copy of the shared format. It also resets the row height to one line.
                         if (c.nowrap)
                         {
                             textHeight = lineHeight;
                             yy = lineHeight;
+                            articleFormattedString = new StringFormat(articleFormattedString);
                             articleFormattedString.FormatFlags = StringFormatFlags.NoWrap;
                             articleFormattedString.Trimming = StringTrimming.EllipsisCharacter;
                         }
 
                         area = new SizeF(colWidth, textHeight);
                         backgroundArea = new RectangleF(new PointF(x, y), area);
-
-                        // On paged paper, a cell that would cross the bottom margin ends the page
-                        // without advancing i. The whole row is then drawn again on the next page,
-                        // including any cells already drawn.
-                        if (y + yy + lineOffset > pageHeight - req.MarginBottom)
-                        {
-                            if (req.PaperHeight != 0)
-                                return;
-                        }
-                        e.Graphics.DrawString(txt, articleFont, Brushes.Black, backgroundArea, articleFormattedString);
+                        cells.Add((txt, articleFont, backgroundArea, articleFormattedString));
                         x += colWidth;
                     }
+
+                    // On paged paper, a row that would cross the bottom margin ends the page
+                    // without advancing i, before any of its cells is drawn. The whole row is
+                    // then drawn on the next page.
+                    if (y + yy + lineOffset > pageHeight - req.MarginBottom)
+                    {
+                        if (req.PaperHeight != 0)
+                            return;
+                    }
+                    foreach (var cell in cells)
+                        e.Graphics.DrawString(cell.Text, cell.Font, Brushes.Black, cell.Area, cell.Format);
                     if (underline)
                     {
                         x = marginLeft;
