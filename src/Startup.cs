@@ -96,9 +96,9 @@ public class Startup
         _logger.Info($"DB full path: {Path.GetFullPath(DB_FINAL)}");
         Console.WriteLine($"DB full path: {Path.GetFullPath(DB_FINAL)}");
 
+        bool firstStart = !File.Exists(DB_FINAL);
         // FullMutex serialises access so this one connection can be shared as a singleton across
         // request threads; the third argument stores DateTime values as ticks.
-        bool firstStart = !File.Exists(DB_FINAL);
         SQLiteConnection Db = new SQLite.SQLiteConnection(DB_FINAL, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Create | SQLiteOpenFlags.FullMutex, true);
         // CreateTable creates each table if it is absent and keeps the rows of an existing one.
         Db.CreateTable<Token>();

@@ -3,7 +3,8 @@ using System;
 namespace SyteDor.Controllers
 {
     /// <summary>
-    /// In the order KeyCardController tests them; 1 to 9 match WSHandlerV2's keycard-N commands.
+    /// In the order KeyCardController tests them; 1 to 5 and 7 to 9 match WSHandlerV2's
+    /// keycard-N commands (it has no keycard-6).
     /// </summary>
     public enum KeyCardVendor
     {
