@@ -67,6 +67,24 @@ namespace SyteDor.Tests
         }
 
         [Fact]
+        public async Task TokensOfAnotherUserAreNeitherListedNorDeleted()
+        {
+            var (app, client, token) = FirstStart();
+            using var _ = app;
+            var other = new Token { Id = "other", TokenString = BaseController.CreateToken(new { id = "other", uid = 2 }) };
+            App.Db.Insert(other);
+
+            var listed = await (await client.SendAsync(WithToken(HttpMethod.Get, "/api/token/v1", token))).Content.ReadFromJsonAsync<Token[]>();
+            var delete = WithToken(HttpMethod.Delete, "/api/token/v1", token);
+            delete.Content = JsonContent.Create(other);
+            await client.SendAsync(delete);
+
+            Assert.Equal(token, Assert.Single(listed).TokenString);
+            Assert.Empty(await client.GetFromJsonAsync<Token[]>("/api/token/v1"));
+            Assert.Contains(App.Db.Table<Token>(), t => t.Id == "other");
+        }
+
+        [Fact]
         public async Task DownloadNeedsAStoredToken()
         {
             var (app, client, token) = FirstStart();
@@ -76,9 +94,12 @@ namespace SyteDor.Tests
             File.WriteAllBytes(exe, new byte[] { 77, 90, 1, 2 });
             try
             {
-                var download = new HttpRequestMessage(HttpMethod.Get, "/download/agent");
-                download.Headers.Add("Cookie", "token=" + token);
-                Assert.Equal(new byte[] { 77, 90, 1, 2 }, await (await client.SendAsync(download)).Content.ReadAsByteArrayAsync());
+                foreach (string cookie in new[] { "token=" + token, "lang=en; token=" + token })
+                {
+                    var download = new HttpRequestMessage(HttpMethod.Get, "/download/agent");
+                    download.Headers.Add("Cookie", cookie);
+                    Assert.Equal(new byte[] { 77, 90, 1, 2 }, await (await client.SendAsync(download)).Content.ReadAsByteArrayAsync());
+                }
 
                 var unknown = new HttpRequestMessage(HttpMethod.Get, "/download/agent");
                 unknown.Headers.Add("Cookie", "token=forged");

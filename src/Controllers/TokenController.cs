@@ -23,10 +23,10 @@ namespace SyteDor.Controllers
             // Decode the token from the header.
             var tokenJson = DecodeToken(Request.Headers["token"]);
             
-            // Get the tokens from the database.
+            // Get the caller's own tokens from the database; a caller without a token has none.
             var tokens = new List<Token>();
 
-            tokens = Db.Table<Token>().ToList();
+            tokens = Db.Table<Token>().ToList().FindAll(t => IsOwnedBy(t, tokenJson));
             
             return tokens;
         }
@@ -34,7 +34,18 @@ namespace SyteDor.Controllers
         [HttpDelete("v1")]
         public void DeleteV1([FromBody] Token token)
         {
-            Db.Delete(token);
+            // Only a token of the caller's own user is deleted.
+            var stored = Db.Find<Token>(token.Id);
+            if (stored != null && IsOwnedBy(stored, DecodeToken(Request.Headers["token"])))
+                Db.Delete(token);
+        }
+
+        /// <summary>
+        /// Whether the token carries the same "uid" claim as the caller's decoded token.
+        /// </summary>
+        private static bool IsOwnedBy(Token token, Dictionary<string, object> caller)
+        {
+            return caller != null && DecodeToken(token.TokenString)["uid"].ToString() == caller["uid"].ToString();
         }
         
         [HttpPost("new/v1")]
