@@ -187,6 +187,11 @@ public class Startup
         // mode, port and https are used below: https switches on redirection, and mode and port
         // only matter for the development SPA server.
         Arguments.TryGetOptions(args, false, out var mode, out var port, out var https);
+        // First, so that every later step sees the client's address and scheme from a proxy.
+        app.UseForwardedHeaders(new ForwardedHeadersOptions
+        {
+            ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto
+        });
         app.UseCors("CorsPolicy");
         if (env.IsDevelopment())
         {
@@ -221,10 +226,9 @@ public class Startup
                 if (cookie.Length > 0)
                 {
 
-                    // Only the first Cookie header is used, with "token=" removed; the rest must
-                    // equal a stored TokenString exactly, so any other cookie in the same header
-                    // prevents a match.
-                    var xCookie = cookie[0].ToString().Replace("token=", "");
+                    // The value of the "token" cookie must equal a stored TokenString exactly;
+                    // other cookies in the same header are left aside.
+                    var xCookie = context.Request.Cookies["token"];
                     if (allTokensString.Contains(xCookie))
                     {
                         // The path is resolved against the current working directory, which can
@@ -289,11 +293,6 @@ public class Startup
                 }
             }
         });
-        app.UseForwardedHeaders(new ForwardedHeadersOptions
-        {
-            ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedProto
-        });
-
     }
 
 }

@@ -43,5 +43,16 @@ namespace SyteDor.Tests
         {
             Assert.False((await _client.GetFromJsonAsync<CheckUpdateResponse>(_url)).Success);
         }
+
+        [Fact]
+        public async Task RequesterIsTheClientThatAProxyForwards()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, _url);
+            request.Headers.Add("X-Forwarded-For", "10.1.2.3");
+
+            var response = await (await _client.SendAsync(request)).Content.ReadFromJsonAsync<CheckUpdateResponse>();
+
+            Assert.Equal("10.1.2.3", response.RequesterIP);
+        }
     }
 }
