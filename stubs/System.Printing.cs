@@ -11,15 +11,21 @@ namespace System.Printing
         AdministratePrinter
     }
 
-    public class PrintServer
+    /// <summary>
+    /// CUPS is reached through its tools, so a server or queue holds nothing to release.
+    /// </summary>
+    public class PrintServer : IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     public class LocalPrintServer : PrintServer
     {
     }
 
-    public class PrintQueue
+    public class PrintQueue : IDisposable
     {
         private readonly string _name;
 
@@ -33,6 +39,10 @@ namespace System.Printing
         public void Resume() => Cups.Run("cupsenable", _name);
 
         public void Refresh()
+        {
+        }
+
+        public void Dispose()
         {
         }
 

@@ -145,6 +145,22 @@ namespace SyteDor.Tests
         }
 
         [Fact]
+        public async Task RowWithMoreCellsThanItsHeaderPrints()
+        {
+            var rows = new List<Row>
+            {
+                new Row { cols = new List<Col> { new Col { type = "start-section", nowrapcols = "Qty" } } },
+                Cells("Qty", "Item"),
+                Cells("2x", "Nasi Goreng", "55,000"),
+                new Row { cols = new List<Col> { new Col { type = "end-section" } } }
+            };
+
+            var (text, _) = await Print("pos-send-order", new { PrinterName = "PDF", PaperWidth = 80, MarginLeft = 5, MarginRight = 5, Rows = rows });
+
+            Assert.Contains("2x Nasi Goreng", text);
+        }
+
+        [Fact]
         public async Task BillFromItsFields()
         {
             var (text, _) = await Print("pos-print-bill", Bill(false));

@@ -58,7 +58,8 @@ namespace SyteDor.Controllers
 
             var domain_address = "https://installer.example/";
             var from = new Uri(domain_address + "version.xml");
-            var destination = root + @"/version.xml";
+            // A name of its own for each request, so that two checks at once keep their files apart.
+            var destination = root + $"/version-{Guid.NewGuid()}.xml";
 
             using(WebClient myWebClient = new WebClient())
             {

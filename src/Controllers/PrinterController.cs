@@ -46,8 +46,8 @@ namespace SyteDor.Controllers
         [HttpPost("base64-image")]
         public void Base64Image(PrintRequest req)
         {
-            var pd = new PrintDocument();
-            var image = LoadImage(req.base64_image.ToString().Substring(22));
+            using var pd = new PrintDocument();
+            using var image = LoadImage(req.base64_image.ToString().Substring(22));
             pd.PrinterSettings.PrinterName = req.printer_name;
             pd.PrintPage += delegate(object sender, PrintPageEventArgs args)
             {
@@ -60,11 +60,9 @@ namespace SyteDor.Controllers
         private Image LoadImage(string base64Image)
         {
             var bytes = Convert.FromBase64String(base64Image);
-            Image image;
-            using (var ms = new MemoryStream(bytes))
-            {
-                image = Image.FromStream(ms);
-            }
+            // The stream stays open as long as the image: GDI+ reads the image from it while it is
+            // drawn. A MemoryStream holds no handle, so the collector takes it with the image.
+            Image image = Image.FromStream(new MemoryStream(bytes));
 
             return image;
         }

@@ -146,8 +146,8 @@ namespace SyteDor.Services
                 string queueName = printDocument1.PrinterSettings.PrinterName;
                 // Pausing the queue while its job list is read keeps the snapshot stable. The
                 // queue is resumed before waiting, so the jobs can still run.
-                PrintServer ps = new LocalPrintServer();
-                PrintQueue p = new PrintQueue(ps, queueName, PrintSystemDesiredAccess.AdministratePrinter);
+                using PrintServer ps = new LocalPrintServer();
+                using PrintQueue p = new PrintQueue(ps, queueName, PrintSystemDesiredAccess.AdministratePrinter);
 
                 p.Pause();
                 PrintJobInfoCollection jobs = p.GetPrintJobInfoCollection();
@@ -525,11 +525,12 @@ namespace SyteDor.Services
                         // Determine column width
                         float colWidth;
 
-                        if (inSection && !c.skip)
+                        if (inSection && !c.skip && j < startSectionColumns[startSectionCounter].Count)
                         {
                             // Inside a section, the header at the same position decides the width.
                             // A row with more columns than the header row has no header for the
-                            // extra columns. Columns marked skip fall back to the grid width.
+                            // extra columns: they, and columns marked skip, fall back to the grid
+                            // width.
                             colWidth = nowrapcols[startSectionCounter].Contains(startSectionColumns[startSectionCounter][j])
                                        ? startSections[startSectionCounter].GetValueOrDefault(startSectionColumns[startSectionCounter][j], 0f)
                                        : maxColWhenWrap;
@@ -610,7 +611,7 @@ namespace SyteDor.Services
                                 Col c = row.cols[j];
                                 float colW;
 
-                                if (inSection && !c.skip)
+                                if (inSection && !c.skip && j < startSectionColumns[startSectionCounter].Count)
                                 {
                                     colW = nowrapcols[startSectionCounter].Contains(startSectionColumns[startSectionCounter][j])
                                            ? startSections[startSectionCounter].GetValueOrDefault(startSectionColumns[startSectionCounter][j], 0f)
@@ -817,8 +818,8 @@ namespace SyteDor.Services
             try
             {
                 string queueName = printDocument1.PrinterSettings.PrinterName;
-                PrintServer ps = new LocalPrintServer();
-                PrintQueue p = new PrintQueue(ps, queueName, PrintSystemDesiredAccess.AdministratePrinter);
+                using PrintServer ps = new LocalPrintServer();
+                using PrintQueue p = new PrintQueue(ps, queueName, PrintSystemDesiredAccess.AdministratePrinter);
 
                 p.Pause();
                 PrintJobInfoCollection jobs = p.GetPrintJobInfoCollection();
