@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using SyteDor.Controllers;
 using SyteDor.Stubs;
@@ -119,6 +122,68 @@ namespace SyteDor.Tests
 
             Assert.False(created.Success);
             Assert.Equal("Invalid room number", created.Message);
+        }
+
+        [Fact]
+        public async Task VentazaWritesOnTheEncoderEachRequestNames()
+        {
+            int first = Encoder("ventaza"), second = Encoder("ventaza");
+            Assert.True((await Post("create", Card(KeyCardVendor.Ventaza, first, "101"))).Success);
+
+            var created = await Post("create", Card(KeyCardVendor.Ventaza, second, "202"));
+
+            Assert.True(created.Success, created.Message);
+            Assert.Equal("202", (await Post("read", Card(KeyCardVendor.Ventaza, second, null))).RoomNumber);
+        }
+
+        private static readonly List<TcpClient> Held = new List<TcpClient>();
+
+        /// <summary>
+        /// An encoder that takes each command and then closes the connection without a reply, or,
+        /// silent, holds the connection and never answers.
+        /// </summary>
+        private static int MuteEncoder(bool silent)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    _ = await client.GetStream().ReadAsync(new byte[4096]);
+                    if (silent)
+                        lock (Held)
+                            Held.Add(client);
+                    else
+                        client.Close();
+                }
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Theory]
+        [InlineData(KeyCardVendor.Fortis, "create")]
+        [InlineData(KeyCardVendor.Fortis, "checkout")]
+        [InlineData(KeyCardVendor.VingCard, "read")]
+        [InlineData(KeyCardVendor.VingCard, "checkout")]
+        public async Task AnEncoderThatClosesWithoutAReplyFails(KeyCardVendor vendor, string action)
+        {
+            var result = await Post(action, Card(vendor, MuteEncoder(false), "101"));
+
+            Assert.False(result.Success);
+        }
+
+        [Fact]
+        public async Task AnEncoderThatNeverAnswersFailsAfterAMinute()
+        {
+            int port = MuteEncoder(true);
+
+            var results = await Task.WhenAll(Post("read", Card(KeyCardVendor.Fortis, port, null)),
+                Post("read", Card(KeyCardVendor.VingCard, port, null)),
+                Post("create", Card(KeyCardVendor.Adel, port, "101")));
+
+            Assert.All(results, result => Assert.False(result.Success));
         }
 
         [Theory]

@@ -68,10 +68,10 @@ namespace SyteDor.Services
                 // Linger on with a zero timeout resets the connection on close instead of waiting
                 // in TIME_WAIT.
                 LingerOption lingerOption = new LingerOption(true, 0);
-                // A receive timeout of zero means Read blocks until the encoder answers. For
-                // Create that covers the time the card takes to be presented and written. Read and
-                // Checkout use 5000 ms instead.
-                client.ReceiveTimeout = 0;
+                // As for Ventaza, Create gives the encoder a minute to answer, which covers the time
+                // the card takes to be presented and written. Read and Checkout use 5000 ms
+                // instead.
+                client.ReceiveTimeout = 60000;
                 client.SendTimeout = 5000;
                 client.LingerState = lingerOption;
 
@@ -138,7 +138,10 @@ namespace SyteDor.Services
             {
                 if (client != null)
                 {
-                    client.Client.Disconnect(false);
+                    // A socket that the encoder already reset is not connected, and Disconnect
+                    // would throw on it.
+                    if (client.Connected)
+                        client.Client.Disconnect(false);
                     client.Close();
                     client.Dispose();
                 }
@@ -292,7 +295,8 @@ namespace SyteDor.Services
             {
                 if (client != null)
                 {
-                    client.Client.Disconnect(false);
+                    if (client.Connected)
+                        client.Client.Disconnect(false);
                     client.Close();
                     client.Dispose();
                 }
@@ -368,7 +372,8 @@ namespace SyteDor.Services
             {
                 if (client != null)
                 {
-                    client.Client.Disconnect(false);
+                    if (client.Connected)
+                        client.Client.Disconnect(false);
                     client.Close();
                     client.Dispose();
                 }

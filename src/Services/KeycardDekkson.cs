@@ -83,11 +83,12 @@ namespace SyteDor.Services
                 return new KeyCardReadResponse();
             }
 
-            // The out buffers start with default capacity, and the native read fills them.
-            StringBuilder cardSnr = new StringBuilder();
-            StringBuilder roomNo = new StringBuilder();
-            StringBuilder checkinTime = new StringBuilder();
-            StringBuilder checkoutTime = new StringBuilder();
+            // The native read fills the out buffers, dates as 19 characters, so each has room
+            // for 64.
+            StringBuilder cardSnr = new StringBuilder(64);
+            StringBuilder roomNo = new StringBuilder(64);
+            StringBuilder checkinTime = new StringBuilder(64);
+            StringBuilder checkoutTime = new StringBuilder(64);
 
             int readRes = TP_ReadGuestCard(cardSnr, roomNo, checkinTime, checkoutTime);
 

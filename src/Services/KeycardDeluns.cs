@@ -92,10 +92,10 @@ namespace SyteDor.Services
                 return res;
             }
 
-            StringBuilder cardSnr = new StringBuilder();
-            StringBuilder roomNo = new StringBuilder();
-            StringBuilder checkinTime = new StringBuilder();
-            StringBuilder checkoutTime = new StringBuilder();
+            StringBuilder cardSnr = new StringBuilder(64);
+            StringBuilder roomNo = new StringBuilder(64);
+            StringBuilder checkinTime = new StringBuilder(64);
+            StringBuilder checkoutTime = new StringBuilder(64);
 
             int readRes = TP_ReadGuestCard(cardSnr, roomNo, checkinTime, checkoutTime);
 

@@ -42,7 +42,8 @@ namespace SyteDor.Services
         
         /// <summary>
         /// Writes NumberOfCard keycards for one room and stay. Success stays true unless the reply
-        /// contains "|ASFX" or an exception is thrown, so any other reply counts as success.
+        /// is empty, contains "|ASFX" or an exception is thrown, so any other reply counts as
+        /// success.
         /// </summary>
         public static KeyCardResponse Create(KeyCardRequest request)
         {
@@ -70,9 +71,9 @@ namespace SyteDor.Services
                 // Linger on with a zero timeout makes Close reset the connection at once instead
                 // of waiting, so the encoder gets no graceful shutdown.
                 LingerOption lingerOption = new LingerOption(true, 0);
-                // A ReceiveTimeout of zero means Read blocks until the encoder answers or drops
-                // the connection. Only the send side is limited, to 5 seconds.
-                tcpClient.ReceiveTimeout = 0;
+                // As for Ventaza, the encoder gets a minute to answer, time for the card to be
+                // presented; the send side is limited to 5 seconds.
+                tcpClient.ReceiveTimeout = 60000;
                 tcpClient.SendTimeout = 5000;
                 tcpClient.LingerState = lingerOption;
 
@@ -118,7 +119,8 @@ namespace SyteDor.Services
                 string receivedData = Encoding.ASCII.GetString(fbytes, 0, fbytesRead);
 
                 response.Message = "Received : " + receivedData;
-                if (receivedData.IndexOf("|ASFX") > -1)
+                // An encoder that closes the connection without a reply has confirmed nothing.
+                if (fbytesRead == 0 || receivedData.IndexOf("|ASFX") > -1)
                 {
                     response.Success = false;
                     response.Message = "Failed: command return " + receivedData;
@@ -130,11 +132,12 @@ namespace SyteDor.Services
             }
             catch (Exception ex)
             {
-                // Cleanup here runs on any failure after the connection opened. Disconnect can
-                // itself throw if the socket is already closed.
+                // Cleanup here runs on any failure after the connection opened. A socket that the
+                // encoder already reset is not connected, and Disconnect would throw on it.
                 if(tcpClient != null)
                 {
-                    tcpClient.Client.Disconnect(false);
+                    if (tcpClient.Connected)
+                        tcpClient.Client.Disconnect(false);
                     tcpClient.Close();
                     tcpClient.Dispose();
                 }
@@ -171,7 +174,7 @@ namespace SyteDor.Services
             {
                 tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
                 LingerOption lingerOption = new LingerOption(true, 0);
-                tcpClient.ReceiveTimeout = 0;
+                tcpClient.ReceiveTimeout = 60000;
                 tcpClient.SendTimeout = 5000;
                 tcpClient.LingerState = lingerOption;
 
@@ -317,7 +320,8 @@ namespace SyteDor.Services
             {
                 if (tcpClient != null)
                 {
-                    tcpClient.Client.Disconnect(false);
+                    if (tcpClient.Connected)
+                        tcpClient.Client.Disconnect(false);
                     tcpClient.Close();
                     tcpClient.Dispose();
                 }
@@ -331,8 +335,8 @@ namespace SyteDor.Services
         }
 
         /// <summary>
-        /// Cancels the cards for a room. Success is judged only by the absence of "|ASFX", as in
-        /// Create.
+        /// Cancels the cards for a room. Success is judged only by a reply that came and holds no
+        /// "|ASFX", as in Create.
         /// </summary>
         public static KeyCardResponse Checkout(KeyCardCheckoutRequest request)
         {
@@ -353,7 +357,7 @@ namespace SyteDor.Services
             {
                 tcpClient = new TcpClient(request.DeviceIP, request.DevicePort);
                 LingerOption lingerOption = new LingerOption(true, 0);
-                tcpClient.ReceiveTimeout = 0;
+                tcpClient.ReceiveTimeout = 60000;
                 tcpClient.SendTimeout = 5000;
                 tcpClient.LingerState = lingerOption;
 
@@ -378,7 +382,8 @@ namespace SyteDor.Services
                 string receivedData = Encoding.ASCII.GetString(fbytes, 0, fbytesRead);
 
                 response.Message = "Received : " + receivedData;
-                if (receivedData.IndexOf("|ASFX") > -1)
+                // An encoder that closes the connection without a reply has confirmed nothing.
+                if (fbytesRead == 0 || receivedData.IndexOf("|ASFX") > -1)
                 {
                     response.Success = false;
                     response.Message = "Failed: command return " + receivedData;
@@ -393,7 +398,8 @@ namespace SyteDor.Services
             {
                 if (tcpClient != null)
                 {
-                    tcpClient.Client.Disconnect(false);
+                    if (tcpClient.Connected)
+                        tcpClient.Client.Disconnect(false);
                     tcpClient.Close();
                     tcpClient.Dispose();
                 }

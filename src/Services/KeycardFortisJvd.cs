@@ -77,6 +77,7 @@ namespace SyteDor.Services
 
                         logger.Info("Received Response: " + receivedData);
                         response = ParseMHLSResponse(receivedData);
+                        response.Str = request.Str;
                     }
                 }
             }
@@ -144,12 +145,13 @@ namespace SyteDor.Services
 
                         var parsedResponse = ParseMHLSResponse(receivedData);
 
-                        // A fresh response replaces the earlier one, so Str is not carried over
-                        // from the request here.
+                        // A fresh response replaces the earlier one, and carries the request's Str
+                        // over.
                         response = new KeyCardReadResponse
                         {
                             Success = parsedResponse.Success,
-                            Message = parsedResponse.Message
+                            Message = parsedResponse.Message,
+                            Str = request.Str
                         };
 
                         if (response.Success)
@@ -212,6 +214,7 @@ namespace SyteDor.Services
 
                         logger.Info("Received Response: " + receivedData);
                         response = ParseMHLSResponse(receivedData);
+                        response.Str = request.Str;
                     }
                 }
             }

@@ -24,6 +24,8 @@ namespace SyteDor.Services
 
         private static TcpClient _client;
         private static NetworkStream _stream;
+        // The encoder that _client is connected to, as "ip:port".
+        private static string _endpoint;
         private const int IdleTimeoutSeconds = 30;
         private static Timer _idleTimer;
         private static DateTime _lastUsed;
@@ -32,14 +34,15 @@ namespace SyteDor.Services
 
         private static void EnsureConnected(string ip, int port)
         {
-            // Only the connection swap is locked here; the command exchange in the callers takes
-            // the same lock again, so two requests never interleave their writes and reads on the
-            // shared stream.
+            // The callers hold the same lock from here through their command exchange, so two
+            // requests never interleave their writes and reads on the shared stream, another
+            // request cannot swap the connection under them and the idle timer cannot close it.
             lock (_lock)
             {
                 // Connected reflects the last socket operation, so a peer that closed silently
-                // still looks connected until a write or read fails.
-                if (_client?.Connected == true)
+                // still looks connected until a write or read fails. A request for another
+                // encoder gets a connection of its own.
+                if (_client?.Connected == true && _endpoint == ip + ":" + port)
                 {
                     return;
                 }
@@ -54,6 +57,7 @@ namespace SyteDor.Services
                     LingerState = new LingerOption(true, 0)
                 };
                 _stream = _client.GetStream();
+                _endpoint = ip + ":" + port;
                 Logger.Info("Connected to Ventaza device.");
                 ResetIdleTimer();
             }
@@ -175,10 +179,9 @@ namespace SyteDor.Services
 
             try
             {
-                EnsureConnected(request.DeviceIP, request.DevicePort);
-
                 lock (_lock)
                 {
+                    EnsureConnected(request.DeviceIP, request.DevicePort);
                     // Two-digit destination and source addresses. Destination 1 and source 12 give
                     // "0112". ParseResponseMessage skips exactly these 4 characters, so the width
                     // must stay 2 each.
@@ -252,10 +255,9 @@ namespace SyteDor.Services
 
             try
             {
-                EnsureConnected(request.DeviceIP, request.DevicePort);
-
                 lock (_lock)
                 {
+                    EnsureConnected(request.DeviceIP, request.DevicePort);
                     string ddss = GetAddress(request.DestinationAddress) + GetAddress(request.SourceAddress);
                     string packetType = ddss + "0E";
                     byte[] packet = STX.Concat(Encoding.ASCII.GetBytes(packetType)).Concat(ETX).ToArray();
@@ -310,10 +312,9 @@ namespace SyteDor.Services
 
             try
             {
-                EnsureConnected(request.DeviceIP, request.DevicePort);
-
                 lock (_lock)
                 {
+                    EnsureConnected(request.DeviceIP, request.DevicePort);
                     string ddss = GetAddress(request.DestinationAddress) + GetAddress(request.SourceAddress);
                     string packetType = ddss + "0B";
                     byte[] packet = STX.Concat(Encoding.ASCII.GetBytes(packetType)).Concat(ETX).ToArray();

@@ -11,7 +11,8 @@ namespace SyteDor.Services
 {
     /// <summary>
     /// VingCard encoder client that opens a new TCP connection per call and sends
-    /// semicolon-separated fields ending with ETX, with no STX.
+    /// semicolon-separated fields ending with ETX, with no STX. As for Ventaza, the encoder gets a
+    /// minute to answer.
     /// </summary>
     class KeycardVingCard
     {
@@ -36,7 +37,7 @@ namespace SyteDor.Services
                 if (request.CheckinCode == "G")
                     request.IsJoin = true;
 
-                using (TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort))
+                using (TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort) { ReceiveTimeout = 60000 })
                 {
                     using (NetworkStream stream = client.GetStream())
                     {
@@ -131,7 +132,7 @@ namespace SyteDor.Services
             KeyCardReadResponse result = new KeyCardReadResponse { Success = true, Str = request.Str };
             try
             {
-                using (TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort))
+                using (TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort) { ReceiveTimeout = 60000 })
                 {
                     using (NetworkStream stream = client.GetStream())
                     {
@@ -160,10 +161,9 @@ namespace SyteDor.Services
                         {
                             result.Code = Convert.ToInt32(rc[2..]);
                         }
-                        // Code 13 also counts as success here. If no RC field comes back, Code
-                        // stays at its default, which is also treated as success if that default
-                        // is 0.
-                        result.Success = (result.Code == 0 || result.Code == 13);
+                        // Code 13 also counts as success here. A reply without an RC field
+                        // confirms nothing and is a failure.
+                        result.Success = !string.IsNullOrEmpty(rc) && (result.Code == 0 || result.Code == 13);
 
                         string et = r.Where(x => x.StartsWith("ET")).FirstOrDefault();
                         if (!string.IsNullOrEmpty(et))
@@ -225,7 +225,7 @@ namespace SyteDor.Services
             KeyCardResponse result = new KeyCardResponse { Success = true, Str = request.Str };
             try
             {
-                using (TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort))
+                using (TcpClient client = new TcpClient(request.DeviceIP, request.DevicePort) { ReceiveTimeout = 60000 })
                 {
                     using (NetworkStream stream = client.GetStream())
                     {
@@ -254,7 +254,7 @@ namespace SyteDor.Services
                         {
                             result.Code = Convert.ToInt32(rc[2..]);
                         }
-                        result.Success = (result.Code == 0 || result.Code == 13);
+                        result.Success = !string.IsNullOrEmpty(rc) && (result.Code == 0 || result.Code == 13);
 
 
                         string et = r.Where(x => x.StartsWith("ET")).FirstOrDefault();
