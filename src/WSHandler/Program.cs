@@ -100,16 +100,14 @@ namespace SyteDor.WSHandler
             // refresh.
             bool isRefreshToken = timeLeft <= 4; // 4 Days
 
-            string responseMessage = "success";
-
             using (var httpClient = new HttpClient())
             {   
                 try {
                     httpClient.DefaultRequestHeaders.Add("User-Agent", ".NET SyteDor");
                     httpClient.DefaultRequestHeaders.Add("Token", elnetixToken);
-                    // No timeout, so a stalled backend request waits indefinitely instead of
-                    // failing into the reinitialize path.
-                    httpClient.Timeout = Timeout.InfiniteTimeSpan;
+                    // HttpClient's own default of 100 seconds, so a stalled backend request fails
+                    // into the reinitialize path instead of waiting indefinitely.
+                    httpClient.Timeout = TimeSpan.FromSeconds(100);
 
                     if (isRefreshToken) {
                         Console.Write("Refreshing Token");
@@ -132,9 +130,9 @@ namespace SyteDor.WSHandler
                         } catch (System.Exception ex) {
                             Console.Write(ex);
                             _logger.Info(ex);
-                            // Any send failure restarts the whole flow with the old token,
-                            // recursively and with no delay, so a backend that stays unreachable
-                            // keeps retrying at full speed.
+                            // Any send failure restarts the whole flow with the old token after
+                            // the same short delay as a failed reply.
+                            await Task.Delay(500);
                             await Init(elnetixEnv, elnetixToken, isDevelopment);
                             return;
                         }
@@ -158,7 +156,7 @@ namespace SyteDor.WSHandler
                             // The refreshed token is written back to elnetix-config.json next to
                             // the executable, so the next start reads the new token; every other
                             // key in that file is kept as read.
-                            var filePath = System.AppDomain.CurrentDomain.BaseDirectory + "\\elnetix-config.json";
+                            var filePath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "elnetix-config.json");
                             var json = File.ReadAllText(filePath);
                             dynamic jsonObj = JsonConvert.DeserializeObject(json);
                             
@@ -179,8 +177,8 @@ namespace SyteDor.WSHandler
                     }
 
                     // The path carries only the first 8 characters of the token; a token shorter
-                    // than 8 characters throws here and lands in the outer catch, which does not
-                    // reinitialize.
+                    // than 8 characters throws here and lands in the outer catch, which
+                    // reinitializes.
                     var req = new HttpRequestMessage(HttpMethod.Get, $"{REST_CONNECTION_URI}my/agent-task-list/{elnetixToken.Substring(0,8)}/v1");
 
                     HttpResponseMessage agentTaskListResp = new HttpResponseMessage();
@@ -189,6 +187,7 @@ namespace SyteDor.WSHandler
                     } catch (System.Exception ex) {
                         Console.Write(ex);
                         _logger.Info(ex);
+                        await Task.Delay(500);
                         await Init(elnetixEnv, elnetixToken, isDevelopment);
                         return;
                     }
@@ -204,7 +203,7 @@ namespace SyteDor.WSHandler
                     PMSBackendResp responseData = JsonConvert.DeserializeObject<PMSBackendResp>(agentTaskListRespJsonString);
 
                     // A null Data or null tasks in a successful response is not guarded and ends
-                    // in the outer catch without a retry.
+                    // in the outer catch, which retries.
                     if (responseData != null && responseData.Success) {
                         // Init tasks.
                         PMSBackendData agentTaskListData = responseData.Data;
@@ -239,9 +238,14 @@ namespace SyteDor.WSHandler
                                 _logger.Info($"Reconnection happened, type: {info.Type}"));
                             clientWs.DisconnectionHappened.Subscribe( async info => {
                                 Console.WriteLine($"Disconnection happened, type: {info.Type}");
-                                // A disconnect starts a fresh Init in addition to the loop still
-                                // running below, so every disconnection adds another chain of
-                                // connections and ping loops.
+                                // The first disconnect ends this connection: it does not
+                                // reconnect, the ping loop below stops and a fresh Init makes the
+                                // next connection after the same short delay as other retries.
+                                if (exitEvent.WaitOne(0))
+                                    return;
+                                exitEvent.Set();
+                                clientWs.IsReconnectionEnabled = false;
+                                await Task.Delay(500);
                                 await Init(elnetixEnv, elnetixToken, isDevelopment);
                             });
                             clientWs.MessageReceived.Subscribe(async msg =>
@@ -270,6 +274,8 @@ namespace SyteDor.WSHandler
                                     // Unknown actions are dropped silently; only known ones,
                                     // including "restart", get a reply.
                                     bool doResponse = true;
+                                    // Each message has its own reply; "restart" answers "success".
+                                    string responseMessage = "success";
 
                                     switch (responseAction)
                                     {
@@ -277,9 +283,6 @@ namespace SyteDor.WSHandler
                                             WSContentObj pongResObj = new WSContentObj(){
                                                 t = "pong"
                                             };
-                                            // responseMessage is shared by every message handler
-                                            // and starts as "success", so "restart" replies with
-                                            // whatever the previous command left there.
                                             responseMessage = JsonConvert.SerializeObject(pongResObj);
                                             break;
                                         case "pos-send-order":
@@ -433,8 +436,9 @@ namespace SyteDor.WSHandler
                             Console.WriteLine("Register and Subscribe Ping WS " + jsonStringPingAck + " ----- " + pingData);
                             _logger.Info("Register and Subscribe Ping WS " + jsonStringPingAck + " ----- " + pingData);
 
-                            // Looping start
-                            while (true)
+                            // Looping start; it ends after the next ping once this connection is
+                            // disconnected.
+                            while (!exitEvent.WaitOne(0))
                             {
                                 await Task.Run(async () => {
                                     // The message is sent with t = 1 on the ping channel, with m
@@ -469,6 +473,9 @@ namespace SyteDor.WSHandler
                 } catch (Exception e)  {
                     Console.Write(e);
                     _logger.Info(e);
+                    // A failed setup is retried as a failed task list is.
+                    await Task.Delay(500);
+                    await Init(elnetixEnv, elnetixToken, isDevelopment);
                 }
             }     
         }

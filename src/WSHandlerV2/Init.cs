@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -9,8 +10,8 @@ namespace SyteDor.WSHandlerV2
 
         /// <summary>
         /// Refreshes the token, fetches the task list with a client that carries the refreshed
-        /// token, then connects and subscribes. A step that fails runs Init again itself; the run
-        /// it interrupted then stops, so only one connection is made.
+        /// token, then connects and subscribes. A step that fails runs Init again itself, or, if it
+        /// throws, Init does; the run it interrupted then stops, so only one connection is made.
         /// </summary>
         public static async Task Init(string env, string token, bool isDev)
         {
@@ -18,16 +19,27 @@ namespace SyteDor.WSHandlerV2
             setEnvAndToken(env, token, isDev);
             setUrls();
 
-            await refreshToken(generateHttpClient());
-            if (run != initRun)
-                return;
+            try
+            {
+                await refreshToken(generateHttpClient());
+                if (run != initRun)
+                    return;
 
-            clientHttp = generateHttpClient();
-            await getAgentTaskList(clientHttp);
-            if (run != initRun)
-                return;
+                clientHttp = generateHttpClient();
+                await getAgentTaskList(clientHttp);
+                if (run != initRun)
+                    return;
 
-            await Connect();
+                await Connect();
+            }
+            catch (Exception ex)
+            {
+                // A step that throws, as on a reply without its data, is retried as a failed
+                // request is.
+                handleError(ex);
+                await Task.Delay(2000);
+                await Init(elnetixEnv, elnetixToken, isDevelopment);
+            }
         }
     }
 }

@@ -272,9 +272,9 @@ namespace SyteDor.WSHandlerV2
             HttpClient client = new HttpClient();
             client.DefaultRequestHeaders.Add("User-Agent", ".NET SyteDor");
             client.DefaultRequestHeaders.Add("Token", elnetixToken);
-            // Requests through this client never time out on the client side, so a call can wait
-            // indefinitely.
-            client.Timeout = Timeout.InfiniteTimeSpan;
+            // HttpClient's own default of 100 seconds, so a stalled request fails into the retry
+            // path instead of waiting indefinitely.
+            client.Timeout = TimeSpan.FromSeconds(100);
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
             return client;
