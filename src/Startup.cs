@@ -29,11 +29,6 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net;
-using System.Text;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using SyteDor;
 using System.Runtime.InteropServices;
@@ -87,11 +82,11 @@ public class Startup
         var BASE_PATH = AppDomain.CurrentDomain.BaseDirectory;
         var DB_FINAL = Path.Combine(BASE_PATH, "sytedor.db");
         var DB_BACKUP = Path.Combine(BASE_PATH, "sytedor-backup.db");
-        var _Assembly = Assembly.GetExecutingAssembly();
-        var _FileVersionInfo = FileVersionInfo.GetVersionInfo(_Assembly.Location);
+        var assembly = Assembly.GetExecutingAssembly();
+        var fileVersionInfo = FileVersionInfo.GetVersionInfo(assembly.Location);
 
-        _logger.Info($"Internal name: {_FileVersionInfo.InternalName}");
-        Console.WriteLine($"Internal name: {_FileVersionInfo.InternalName}");
+        _logger.Info($"Internal name: {fileVersionInfo.InternalName}");
+        Console.WriteLine($"Internal name: {fileVersionInfo.InternalName}");
 
         _logger.Info($"DB full path: {Path.GetFullPath(DB_FINAL)}");
         Console.WriteLine($"DB full path: {Path.GetFullPath(DB_FINAL)}");
@@ -228,8 +223,8 @@ public class Startup
 
                     // The value of the "token" cookie must equal a stored TokenString exactly;
                     // other cookies in the same header are left aside.
-                    var xCookie = context.Request.Cookies["token"];
-                    if (allTokensString.Contains(xCookie))
+                    var tokenCookie = context.Request.Cookies["token"];
+                    if (allTokensString.Contains(tokenCookie))
                     {
                         // The path is resolved against the current working directory, which can
                         // differ from the base directory used for the database.
@@ -257,7 +252,7 @@ public class Startup
                         await next();
                         return;
                     }
-                    await context.Response.WriteAsJsonAsync("Cookie not found: " + xCookie);
+                    await context.Response.WriteAsJsonAsync("Cookie not found: " + tokenCookie);
                     return;
                 }
                 // A request with no Cookie header gets this JSON string and never reaches later
