@@ -17,7 +17,7 @@ namespace SyteDor.Services
     {
         public static PrintSendOrderRequest req;
         public static float amountAreaWidth;
-        public static int i;
+        public static int rowIndex;
         public static float fontSize;
         public static float marginLeft;
         public static float marginRight;
@@ -110,13 +110,13 @@ namespace SyteDor.Services
         /// </summary>
         public static void PrintWrapperFunctionV2(PrintSendOrderRequest req, float amountAreaWidth, int articleNameTrimLimit)
         {
-            PrintDocument printDocument1 = new PrintDocument();
-            printDocument1.PrinterSettings.PrinterName = req.PrinterName;
+            PrintDocument printDocument = new PrintDocument();
+            printDocument.PrinterSettings.PrinterName = req.PrinterName;
 
             if (Startup.PrintToFile) {
-                printDocument1.PrinterSettings.PrinterName = Startup.PrintToFilePrinterName;
-                printDocument1.PrinterSettings.PrintToFile = true;
-                printDocument1.PrinterSettings.PrintFileName = Path.Combine(Startup.PrintToFileOutput, $"{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps");
+                printDocument.PrinterSettings.PrinterName = Startup.PrintToFilePrinterName;
+                printDocument.PrinterSettings.PrintToFile = true;
+                printDocument.PrinterSettings.PrintFileName = Path.Combine(Startup.PrintToFileOutput, $"{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps");
                 // The print file is not written into a folder that is not there.
                 Directory.CreateDirectory(Startup.PrintToFileOutput);
             }
@@ -125,39 +125,39 @@ namespace SyteDor.Services
             // to a multiple of 10. For example, 80 mm gives 8 cm / 2.54 * 100 = 314.96, ceil 315,
             // /10 = 31.5, Round gives 32, *10 = 320. A height of 0 gives 0, which the page handler
             // treats as continuous paper.
-            printDocument1.DefaultPageSettings.PaperSize = new PaperSize("Custom " + req.PaperWidth + " x " + req.PaperHeight + " mm",
+            printDocument.DefaultPageSettings.PaperSize = new PaperSize("Custom " + req.PaperWidth + " x " + req.PaperHeight + " mm",
             (int)Math.Round(Math.Ceiling(req.PaperWidth / 10f / 2.54 * 100d) / 10d) * 10,
             (int)Math.Round(Math.Ceiling(req.PaperHeight / 10f / 2.54 * 100d) / 10d) * 10);
             // Continuous paper keeps the queue's own paper length: a page of no height prints
             // nothing.
             if (req.PaperHeight == 0)
-                printDocument1.DefaultPageSettings.PaperSize.Height = printDocument1.PrinterSettings.DefaultPageSettings.PaperSize.Height;
+                printDocument.DefaultPageSettings.PaperSize.Height = printDocument.PrinterSettings.DefaultPageSettings.PaperSize.Height;
 
             // The static row cursor must be reset before Print. The page handler resumes the row
             // loop from this value on each following page.
-            i = 0;
+            rowIndex = 0;
 
-            printDocument1.PrintPage += new PrintPageEventHandler(printDocument1_PrintPage);
-            printDocument1.Print();
+            printDocument.PrintPage += new PrintPageEventHandler(PrintDocument_PrintPage);
+            printDocument.Print();
 
             NLog.ILogger logLock = LogManager.GetCurrentClassLogger();
             try
             {
-                string queueName = printDocument1.PrinterSettings.PrinterName;
+                string queueName = printDocument.PrinterSettings.PrinterName;
                 // Pausing the queue while its job list is read keeps the snapshot stable. The
                 // queue is resumed before waiting, so the jobs can still run.
-                using PrintServer ps = new LocalPrintServer();
-                using PrintQueue p = new PrintQueue(ps, queueName, PrintSystemDesiredAccess.AdministratePrinter);
+                using PrintServer server = new LocalPrintServer();
+                using PrintQueue queue = new PrintQueue(server, queueName, PrintSystemDesiredAccess.AdministratePrinter);
 
-                p.Pause();
-                PrintJobInfoCollection jobs = p.GetPrintJobInfoCollection();
+                queue.Pause();
+                PrintJobInfoCollection jobs = queue.GetPrintJobInfoCollection();
 
                 int initNumberOfJobs = 0;
                 foreach (PrintSystemJobInfo job in jobs)
                 {
                     initNumberOfJobs++;
                 }
-                p.Resume();
+                queue.Resume();
 
                 // Polls each job until it is completed, deleted or printed. The loop has no
                 // timeout, so a stuck job keeps this call waiting.
@@ -166,7 +166,7 @@ namespace SyteDor.Services
                     bool jobCompleted = false;
                     while (!jobCompleted)
                     {
-                        p.Refresh();
+                        queue.Refresh();
                         job.Refresh();
                         jobCompleted = job.IsCompleted || job.IsDeleted || job.IsPrinted;
                     }
@@ -190,10 +190,10 @@ namespace SyteDor.Services
 
         /// <summary>
         /// Draws one page. With no Rows it draws the fixed order ticket on a single page. Otherwise
-        /// it draws the generic row and column layout, starting at the static row index i and
+        /// it draws the generic row and column layout, starting at the static rowIndex and
         /// returning early when the next row would cross the bottom margin.
         /// </summary>
-        public static void printDocument1_PrintPage(object sender, PrintPageEventArgs e)
+        public static void PrintDocument_PrintPage(object sender, PrintPageEventArgs e)
         {
             // Paged paper (PaperHeight not 0) starts by requesting another page. Only a run that
             // reaches the last row clears this flag. A height of 0 means continuous paper, which
@@ -207,14 +207,14 @@ namespace SyteDor.Services
                 (int)Math.Round(Math.Ceiling(req.PaperWidth / 10f / 2.54 * 100d) / 10d) * 10,
                 (int)Math.Round(Math.Ceiling(req.PaperHeight / 10f / 2.54 * 100d) / 10d) * 10);
 
-            StringFormat lal = new StringFormat();
-            StringFormat rt2 = new StringFormat();
-            StringFormat ctr = new StringFormat();
-            rt2.Alignment = StringAlignment.Far;
-            ctr.Alignment = StringAlignment.Center;
-            lal.Alignment = StringAlignment.Near;
-            lal.Trimming = StringTrimming.Character;
-            ctr.Trimming = StringTrimming.Character;
+            StringFormat leftFormat = new StringFormat();
+            StringFormat rightFormat = new StringFormat();
+            StringFormat centerFormat = new StringFormat();
+            rightFormat.Alignment = StringAlignment.Far;
+            centerFormat.Alignment = StringAlignment.Center;
+            leftFormat.Alignment = StringAlignment.Near;
+            leftFormat.Trimming = StringTrimming.Character;
+            centerFormat.Trimming = StringTrimming.Character;
 
             fontSize = req.FontSize;
             // A font size of 0 means the size was not set, so 8.5 pt is used.
@@ -224,7 +224,7 @@ namespace SyteDor.Services
 
             Font foodArticleFont = new Font(req.Font, fontSize, FontStyle.Regular, GraphicsUnit.Point);
             Font boldArticleFont = new Font(req.Font, fontSize, FontStyle.Bold, GraphicsUnit.Point);
-            Font strikeOutArticleFont = new Font(req.Font, fontSize, FontStyle.Bold | FontStyle.Underline, GraphicsUnit.Point);
+            Font boldUnderlineArticleFont = new Font(req.Font, fontSize, FontStyle.Bold | FontStyle.Underline, GraphicsUnit.Point);
 
             float lineHeight = foodArticleFont.GetHeight();
             float x = 0, y = 0;
@@ -249,7 +249,6 @@ namespace SyteDor.Services
             // 5) = 220.4 pt.
             amountAreaWidth = pageWidth - (marginLeft + marginRight);
 
-            int colQtyWidth = 35;
 
             lineSpacing = foodArticleFont.GetHeight(e.Graphics) - 0.5F;
 
@@ -280,7 +279,7 @@ namespace SyteDor.Services
                 y += lineSpacing;
                 e.Graphics.DrawString(req.Outlet, foodArticleFont, Brushes.Black, x2, y);
                 backgroundArea = new RectangleF(new PointF(x, y), area);
-                e.Graphics.DrawString(req.User, foodArticleFont, Brushes.Black, backgroundArea, rt2);
+                e.Graphics.DrawString(req.User, foodArticleFont, Brushes.Black, backgroundArea, rightFormat);
                 y += lineSpacing;
                 e.Graphics.DrawString(DateTime.Now.ToString("dd MMM yyyy, HH:mm:ss"), foodArticleFont, Brushes.Black, x2, y);
                 backgroundArea = new RectangleF(new PointF(x, y), area);
@@ -296,42 +295,42 @@ namespace SyteDor.Services
                 // The FIRE and HOLD banners appear only when a held list exists, even if that list
                 // is empty.
                 if (req.OrdersToHold is not null) {
-                    e.Graphics.DrawString("---------- FIRE ----------", foodArticleFont, Brushes.Black, backgroundArea, ctr);
+                    e.Graphics.DrawString("---------- FIRE ----------", foodArticleFont, Brushes.Black, backgroundArea, centerFormat);
                     y += lineSpacing;
                 }
 
                 // The quantity column is 20 pt wide, and the item text starts 19 pt from the left
                 // margin.
-                float colQtyWidthPrintSendOrderPage1 = 20f;
-                SizeF area2 = new SizeF(colQtyWidthPrintSendOrderPage1, lineHeight);
-                RectangleF backgroundArea2 = new RectangleF(new PointF(x, y), area2);
+                float colQtyWidth = 20f;
+                SizeF qtyArea = new SizeF(colQtyWidth, lineHeight);
+                RectangleF backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
 
-                backgroundArea2 = new RectangleF(new PointF(x, y), area2);
-                e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundArea2);
+                backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
+                e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundQtyArea);
                 e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, x + marginL, y);
                 y += lineSpacing;
 
-                foreach (PrintSendOrderItem s in req.Orders)
+                foreach (PrintSendOrderItem item in req.Orders)
                 {
-                    string rt = (req.IsDelete ? "DELETE: " : "") + s.Name;
+                    string itemText = (req.IsDelete ? "DELETE: " : "") + item.Name;
                     // A child item (ParentId > 0) is shown as an indented "- " line with no
                     // quantity, under its parent.
-                    if (s.ParentId > 0) {
-                        rt = "- " + rt;
+                    if (item.ParentId > 0) {
+                        itemText = "- " + itemText;
                     } else {
-                        backgroundArea2 = new RectangleF(new PointF(x, y), area2);
-                        e.Graphics.DrawString(s.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundArea2);
+                        backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
+                        e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                     }
                     float articleHeight = 0;
                     float articleTextHeight = 0;
-                    SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, 0);
+                    SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
                     // The item name wraps inside the width left after the quantity column, and y
                     // advances by the measured height, so long names take several lines.
-                    articleHeight = e.Graphics.MeasureString(rt, foodArticleFont, articleWidthSize).Height;
+                    articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                     articleTextHeight = articleHeight;
-                    SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, articleTextHeight);
+                    SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
                     RectangleF backgroundArticleArea = new RectangleF(new PointF(x + marginL, y), articleArea);
-                    e.Graphics.DrawString(rt, foodArticleFont, Brushes.Black, backgroundArticleArea);
+                    e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
                     y += articleTextHeight;
                 }
 
@@ -339,31 +338,31 @@ namespace SyteDor.Services
                     y += lineSpacing * 2;
 
                     backgroundArea = new RectangleF(new PointF(x, y), area);
-                    e.Graphics.DrawString("---------- HOLD ----------", foodArticleFont, Brushes.Black, backgroundArea, ctr);
+                    e.Graphics.DrawString("---------- HOLD ----------", foodArticleFont, Brushes.Black, backgroundArea, centerFormat);
                     y += lineSpacing;
 
-                    backgroundArea2 = new RectangleF(new PointF(x, y), area2);
-                    e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundArea2);
+                    backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
+                    e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundQtyArea);
                     e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, x + marginL, y);
                     y += lineSpacing;
 
-                    foreach (PrintSendOrderItem s in req.OrdersToHold)
+                    foreach (PrintSendOrderItem item in req.OrdersToHold)
                     {
-                        string rt = (req.IsDelete ? "DELETE: " : "") + s.Name;
-                        if (s.ParentId > 0) {
-                            rt = "- " + rt;
+                        string itemText = (req.IsDelete ? "DELETE: " : "") + item.Name;
+                        if (item.ParentId > 0) {
+                            itemText = "- " + itemText;
                         } else {
-                            backgroundArea2 = new RectangleF(new PointF(x, y), area2);
-                            e.Graphics.DrawString(s.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundArea2);
+                            backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
+                            e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                         }
                         float articleHeight = 0;
                         float articleTextHeight = 0;
-                        SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, 0);
-                        articleHeight = e.Graphics.MeasureString(rt, foodArticleFont, articleWidthSize).Height;
+                        SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
+                        articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                         articleTextHeight = articleHeight;
-                        SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, articleTextHeight);
+                        SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
                         RectangleF backgroundArticleArea = new RectangleF(new PointF(x + marginL, y), articleArea);
-                        e.Graphics.DrawString(rt, foodArticleFont, Brushes.Black, backgroundArticleArea);
+                        e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
                         y += articleTextHeight;
                     }
                 }
@@ -375,7 +374,7 @@ namespace SyteDor.Services
             // above.
             foodArticleFont = new Font(req.Font, fontSize, FontStyle.Regular, GraphicsUnit.Point);
             boldArticleFont = new Font(req.Font, fontSize, FontStyle.Bold, GraphicsUnit.Point);
-            strikeOutArticleFont = new Font(req.Font, fontSize, FontStyle.Bold | FontStyle.Underline, GraphicsUnit.Point);
+            boldUnderlineArticleFont = new Font(req.Font, fontSize, FontStyle.Bold | FontStyle.Underline, GraphicsUnit.Point);
 
             // Will format the headers so that the width of the longest header 
             // will be both in the header and in the row
@@ -404,7 +403,7 @@ namespace SyteDor.Services
             for (int i = 0; i < req.Rows.Count; i++)
             {
                 // The section state at the row this page resumes at.
-                if (i == PosSendOrder.i)
+                if (i == rowIndex)
                 {
                     resumeInSection = inSection;
                     resumeSectionCounter = startSectionCounter;
@@ -463,17 +462,17 @@ namespace SyteDor.Services
                 }
             }
 
-            // Second pass: drawing. It resumes at the static i, which is the row that did not fit
-            // on the previous page.
+            // Second pass: drawing. It resumes at the static rowIndex, which is the row that did
+            // not fit on the previous page.
             inSection = resumeInSection;
             startSectionCounter = resumeSectionCounter;
 
-            for (; i < req.Rows.Count; i++)
+            for (; rowIndex < req.Rows.Count; rowIndex++)
             {
-                Row row = req.Rows[i];
+                Row row = req.Rows[rowIndex];
                 bool underline = row.cols is not null && row.cols.Any(c => c.undl);
 
-                float yy = 0;
+                float rowHeight = 0;
                 float lineOffset = req.LineOffset;
 
                 if (row.cols is not null)
@@ -560,18 +559,18 @@ namespace SyteDor.Services
                         }
 
                         Font articleFont = c.bld || req.AllBold ? boldArticleFont : foodArticleFont;
-                        StringFormat articleFormattedString = c.alg == "center" ? ctr : (c.alg == "right" ? rt2 : lal);
+                        StringFormat articleFormat = c.alg == "center" ? centerFormat : (c.alg == "right" ? rightFormat : leftFormat);
 
                         SizeF articleArea = new SizeF(colWidth, 0);
                         // This measures the wrapped height, not the width. The tallest cell in the
-                        // row sets yy, the row's height.
+                        // row sets rowHeight, the row's height.
                         float articleWidth = e.Graphics.MeasureString(txt, articleFont, articleArea).Height;
 
                         float textHeight = articleWidth;
 
-                        if (yy < textHeight)
+                        if (rowHeight < textHeight)
                         {
-                            yy = textHeight;
+                            rowHeight = textHeight;
                         }
 
                         // A nowrap cell is forced to one line and ends in an ellipsis, on its own
@@ -579,22 +578,22 @@ namespace SyteDor.Services
                         if (c.nowrap)
                         {
                             textHeight = lineHeight;
-                            yy = lineHeight;
-                            articleFormattedString = new StringFormat(articleFormattedString);
-                            articleFormattedString.FormatFlags = StringFormatFlags.NoWrap;
-                            articleFormattedString.Trimming = StringTrimming.EllipsisCharacter;
+                            rowHeight = lineHeight;
+                            articleFormat = new StringFormat(articleFormat);
+                            articleFormat.FormatFlags = StringFormatFlags.NoWrap;
+                            articleFormat.Trimming = StringTrimming.EllipsisCharacter;
                         }
 
                         area = new SizeF(colWidth, textHeight);
                         backgroundArea = new RectangleF(new PointF(x, y), area);
-                        cells.Add((txt, articleFont, backgroundArea, articleFormattedString));
+                        cells.Add((txt, articleFont, backgroundArea, articleFormat));
                         x += colWidth;
                     }
 
                     // On paged paper, a row that would cross the bottom margin ends the page
-                    // without advancing i, before any of its cells is drawn. The whole row is
-                    // then drawn on the next page.
-                    if (y + yy + lineOffset > pageHeight - req.MarginBottom)
+                    // without advancing rowIndex, before any of its cells is drawn. The whole row
+                    // is then drawn on the next page.
+                    if (y + rowHeight + lineOffset > pageHeight - req.MarginBottom)
                     {
                         if (req.PaperHeight != 0)
                             return;
@@ -625,13 +624,13 @@ namespace SyteDor.Services
                                 if (c.undl)
                                 {
                                     // The underline sits a little above the row bottom. For one
-                                    // line (yy = lineHeight = 12) it lands at y + 12 - 4 + 2 = y +
-                                    // 10.
-                                    PointF[] llw = {
-                                new PointF(x, y + yy - (4 * (yy/lineHeight)) + 2),
-                                new PointF(x + colW, y + yy - (4 * (yy/lineHeight)) + 2) };
+                                    // line (rowHeight = lineHeight = 12) it lands at y + 12 - 4 + 2
+                                    // = y + 10.
+                                    PointF[] underlinePoints = {
+                                new PointF(x, y + rowHeight - (4 * (rowHeight/lineHeight)) + 2),
+                                new PointF(x + colW, y + rowHeight - (4 * (rowHeight/lineHeight)) + 2) };
 
-                                    e.Graphics.DrawLines(pen, llw);
+                                    e.Graphics.DrawLines(pen, underlinePoints);
                                 }
                                 x = x + colW;
                             }
@@ -642,18 +641,18 @@ namespace SyteDor.Services
                 else
                 {
                     // A row whose cols is null is a blank line. If the blank line does not fit, it
-                    // is skipped (i++) instead of being carried to the next page.
+                    // is skipped (rowIndex++) instead of being carried to the next page.
                     if (y + lineHeight + lineOffset > pageHeight - req.MarginBottom)
                     {
                         if (req.PaperHeight != 0)
                         {
-                            i++;
+                            rowIndex++;
                             return;
                         }
                     }
                     y += lineHeight;
                 }
-                y += yy + lineOffset;
+                y += rowHeight + lineOffset;
                 x = marginLeft;
             }
             // Every row has been drawn, so this is the last page.
@@ -671,22 +670,22 @@ namespace SyteDor.Services
         /// </summary>
         public static void PrintWrapperFunction(PrintSendOrderRequest req, float amountAreaWidth, int articleNameTrimLimit)
         {
-            PrintDocument printDocument1 = new PrintDocument();
-            printDocument1.PrinterSettings.PrinterName = req.PrinterName;
+            PrintDocument printDocument = new PrintDocument();
+            printDocument.PrinterSettings.PrinterName = req.PrinterName;
 
             if (Startup.PrintToFile) {
-                printDocument1.PrinterSettings.PrinterName = Startup.PrintToFilePrinterName;
-                printDocument1.PrinterSettings.PrintToFile = true;
-                printDocument1.PrinterSettings.PrintFileName = Path.Combine(Startup.PrintToFileOutput, $"{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps");
+                printDocument.PrinterSettings.PrinterName = Startup.PrintToFilePrinterName;
+                printDocument.PrinterSettings.PrintToFile = true;
+                printDocument.PrinterSettings.PrintFileName = Path.Combine(Startup.PrintToFileOutput, $"{(req.IsDelete ? "delete-" : "")}order-{DateTime.Now.ToString("yyyy-MM-dd-HHmmss")}-{FileNamePart(req.User)}.ps");
             }
 
-            printDocument1.PrintPage += new PrintPageEventHandler((sender, e) => {
-                StringFormat rt2 = new StringFormat();
-                StringFormat ctr = new StringFormat();
-                rt2.Alignment = StringAlignment.Far;
-                ctr.Alignment = StringAlignment.Center;
-                ctr.FormatFlags = StringFormatFlags.NoWrap;
-                ctr.Trimming = StringTrimming.Character;
+            printDocument.PrintPage += new PrintPageEventHandler((sender, e) => {
+                StringFormat rightFormat = new StringFormat();
+                StringFormat centerFormat = new StringFormat();
+                rightFormat.Alignment = StringAlignment.Far;
+                centerFormat.Alignment = StringAlignment.Center;
+                centerFormat.FormatFlags = StringFormatFlags.NoWrap;
+                centerFormat.Trimming = StringTrimming.Character;
 
                 // This variant uses req.FontSize as given. A size of 0 is not replaced with a
                 // default here.
@@ -695,9 +694,9 @@ namespace SyteDor.Services
                 float lineHeight = foodArticleFont.GetHeight();
 
                 float marginLeft = req.MarginLeft;
-                float marginTop = req.MarginTop;
+                float y = req.MarginTop;
 
-                float lineOffset = 0;
+                float lineSpacing = 0;
 
                 PageSettings ps = e.PageSettings.PrinterSettings.DefaultPageSettings;
                 ps.PaperSize = new PaperSize("Custom " + req.PaperWidth + " x " + req.PaperHeight + " mm",
@@ -711,132 +710,131 @@ namespace SyteDor.Services
                 float indent = 19f;
 
                 SizeF area = new SizeF(amountAreaWidth, lineHeight);
-                RectangleF backgroundArea = new RectangleF(new PointF(marginLeft, marginTop), area);
+                RectangleF backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
 
-                // Despite its name, lineOffset is the line advance: the font height minus 0.5 pt
-                // plus the requested extra spacing.
-                lineOffset = foodArticleFont.GetHeight(e.Graphics) - 0.5F + req.LineOffset;
+                // The line advance: the font height minus 0.5 pt plus the requested extra spacing.
+                lineSpacing = foodArticleFont.GetHeight(e.Graphics) - 0.5F + req.LineOffset;
 
                 e.Graphics.PageUnit = GraphicsUnit.Point;
 
                 if (req.IsDelete) {
-                    e.Graphics.DrawString("DELETED", foodArticleFont, Brushes.Black, marginLeft, marginTop);
-                    marginTop += lineOffset;
+                    e.Graphics.DrawString("DELETED", foodArticleFont, Brushes.Black, marginLeft, y);
+                    y += lineSpacing;
                 }
                 var x2 = marginLeft;
-                e.Graphics.DrawString(req.Hotel, foodArticleFont, Brushes.Black, x2, marginTop);
-                marginTop += lineOffset;
-                e.Graphics.DrawString(req.Outlet, foodArticleFont, Brushes.Black, x2, marginTop);
-                backgroundArea = new RectangleF(new PointF(marginLeft, marginTop), area);
-                e.Graphics.DrawString(req.User, foodArticleFont, Brushes.Black, backgroundArea, rt2);
-                marginTop += lineOffset;
-                e.Graphics.DrawString(DateTime.Now.ToString("dd MMM yyyy, HH:mm:ss"), foodArticleFont, Brushes.Black, x2, marginTop);
-                backgroundArea = new RectangleF(new PointF(marginLeft, marginTop), area);
-                marginTop += lineOffset;
-                e.Graphics.DrawString("Order ID: " + req.OrderNumber, foodArticleFont, Brushes.Black, x2, marginTop);
-                marginTop += lineOffset;
-                e.Graphics.DrawString(req.Table, foodArticleFont, Brushes.Black, x2, marginTop);
-                marginTop += lineOffset;
-                e.Graphics.DrawString($"{req.NumberOfGuest} PAX", foodArticleFont, Brushes.Black, x2, marginTop);
-                marginTop += lineOffset * 2;
+                e.Graphics.DrawString(req.Hotel, foodArticleFont, Brushes.Black, x2, y);
+                y += lineSpacing;
+                e.Graphics.DrawString(req.Outlet, foodArticleFont, Brushes.Black, x2, y);
+                backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
+                e.Graphics.DrawString(req.User, foodArticleFont, Brushes.Black, backgroundArea, rightFormat);
+                y += lineSpacing;
+                e.Graphics.DrawString(DateTime.Now.ToString("dd MMM yyyy, HH:mm:ss"), foodArticleFont, Brushes.Black, x2, y);
+                backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
+                y += lineSpacing;
+                e.Graphics.DrawString("Order ID: " + req.OrderNumber, foodArticleFont, Brushes.Black, x2, y);
+                y += lineSpacing;
+                e.Graphics.DrawString(req.Table, foodArticleFont, Brushes.Black, x2, y);
+                y += lineSpacing;
+                e.Graphics.DrawString($"{req.NumberOfGuest} PAX", foodArticleFont, Brushes.Black, x2, y);
+                y += lineSpacing * 2;
 
-                backgroundArea = new RectangleF(new PointF(marginLeft, marginTop), area);
+                backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
                 if (req.OrdersToHold is not null) {
-                    e.Graphics.DrawString("---------- FIRE ----------", foodArticleFont, Brushes.Black, backgroundArea, ctr);
-                    marginTop += lineOffset;
+                    e.Graphics.DrawString("---------- FIRE ----------", foodArticleFont, Brushes.Black, backgroundArea, centerFormat);
+                    y += lineSpacing;
                 }
 
-                float colQtyWidthPrintSendOrderPage1 = 20f;
-                SizeF area2 = new SizeF(colQtyWidthPrintSendOrderPage1, lineHeight);
-                RectangleF backgroundArea2 = new RectangleF(new PointF(marginLeft, marginTop), area2);
+                float colQtyWidth = 20f;
+                SizeF qtyArea = new SizeF(colQtyWidth, lineHeight);
+                RectangleF backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
 
-                backgroundArea2 = new RectangleF(new PointF(marginLeft, marginTop), area2);
-                e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundArea2);
-                e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, marginLeft + indent, marginTop);
-                marginTop += lineOffset;
+                backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
+                e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundQtyArea);
+                e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, marginLeft + indent, y);
+                y += lineSpacing;
 
-                foreach (PrintSendOrderItem s in req.Orders)
+                foreach (PrintSendOrderItem item in req.Orders)
                 {
-                    string rt = (req.IsDelete ? "DELETE: " : "") + s.Name;
-                    if (s.ParentId > 0) {
-                        rt = "- " + rt;
+                    string itemText = (req.IsDelete ? "DELETE: " : "") + item.Name;
+                    if (item.ParentId > 0) {
+                        itemText = "- " + itemText;
                     } else {
-                        backgroundArea2 = new RectangleF(new PointF(marginLeft, marginTop), area2);
-                        e.Graphics.DrawString(s.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundArea2);
+                        backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
+                        e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                     }
 
                     float articleHeight = 0;
                     float articleTextHeight = 0;
-                    SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, 0);
-                    articleHeight = e.Graphics.MeasureString(rt, foodArticleFont, articleWidthSize).Height;
+                    SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
+                    articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                     articleTextHeight = articleHeight;
-                    SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, articleTextHeight);
-                    RectangleF backgroundArticleArea = new RectangleF(new PointF(marginLeft + indent, marginTop), articleArea);
-                    e.Graphics.DrawString(rt, foodArticleFont, Brushes.Black, backgroundArticleArea);
-                    marginTop += articleTextHeight;
+                    SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
+                    RectangleF backgroundArticleArea = new RectangleF(new PointF(marginLeft + indent, y), articleArea);
+                    e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
+                    y += articleTextHeight;
                 }
 
                 if (req.OrdersToHold is not null) {
-                    marginTop += lineOffset * 2;
+                    y += lineSpacing * 2;
 
-                    backgroundArea = new RectangleF(new PointF(marginLeft, marginTop), area);
-                    e.Graphics.DrawString("---------- HOLD ----------", foodArticleFont, Brushes.Black, backgroundArea, ctr);
-                    marginTop += lineOffset;
+                    backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
+                    e.Graphics.DrawString("---------- HOLD ----------", foodArticleFont, Brushes.Black, backgroundArea, centerFormat);
+                    y += lineSpacing;
 
-                    backgroundArea2 = new RectangleF(new PointF(marginLeft, marginTop), area2);
-                    e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundArea2);
-                    e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, marginLeft + indent, marginTop);
-                    marginTop += lineOffset;
+                    backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
+                    e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundQtyArea);
+                    e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, marginLeft + indent, y);
+                    y += lineSpacing;
 
-                    foreach (PrintSendOrderItem s in req.OrdersToHold)
+                    foreach (PrintSendOrderItem item in req.OrdersToHold)
                     {
-                        string rt = (req.IsDelete ? "DELETE: " : "") + s.Name;
-                        if (s.ParentId > 0) {
-                            rt = "- " + rt;
+                        string itemText = (req.IsDelete ? "DELETE: " : "") + item.Name;
+                        if (item.ParentId > 0) {
+                            itemText = "- " + itemText;
                         } else {
-                            backgroundArea2 = new RectangleF(new PointF(marginLeft, marginTop), area2);
-                            e.Graphics.DrawString(s.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundArea2);
+                            backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
+                            e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                         }
                         float articleHeight = 0;
                         float articleTextHeight = 0;
-                        SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, 0);
-                        articleHeight = e.Graphics.MeasureString(rt, foodArticleFont, articleWidthSize).Height;
+                        SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
+                        articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                         articleTextHeight = articleHeight;
-                        SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidthPrintSendOrderPage1, articleTextHeight);
-                        RectangleF backgroundArticleArea = new RectangleF(new PointF(marginLeft + indent, marginTop), articleArea);
-                        e.Graphics.DrawString(rt, foodArticleFont, Brushes.Black, backgroundArticleArea);
-                        marginTop += articleTextHeight;
+                        SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
+                        RectangleF backgroundArticleArea = new RectangleF(new PointF(marginLeft + indent, y), articleArea);
+                        e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
+                        y += articleTextHeight;
                     }
                 }
-                marginTop += req.MarginBottom;
+                y += req.MarginBottom;
                 return;
             });
 
-            printDocument1.Print();
+            printDocument.Print();
 
             NLog.ILogger logLock = LogManager.GetCurrentClassLogger();
             try
             {
-                string queueName = printDocument1.PrinterSettings.PrinterName;
-                using PrintServer ps = new LocalPrintServer();
-                using PrintQueue p = new PrintQueue(ps, queueName, PrintSystemDesiredAccess.AdministratePrinter);
+                string queueName = printDocument.PrinterSettings.PrinterName;
+                using PrintServer server = new LocalPrintServer();
+                using PrintQueue queue = new PrintQueue(server, queueName, PrintSystemDesiredAccess.AdministratePrinter);
 
-                p.Pause();
-                PrintJobInfoCollection jobs = p.GetPrintJobInfoCollection();
+                queue.Pause();
+                PrintJobInfoCollection jobs = queue.GetPrintJobInfoCollection();
 
                 int initNumberOfJobs = 0;
                 foreach (PrintSystemJobInfo job in jobs)
                 {
                     initNumberOfJobs++;
                 }
-                p.Resume();
+                queue.Resume();
 
                 foreach (PrintSystemJobInfo job in jobs)
                 {
                     bool jobCompleted = false;
                     while (!jobCompleted)
                     {
-                        p.Refresh();
+                        queue.Refresh();
                         job.Refresh();
                         jobCompleted = job.IsCompleted || job.IsDeleted || job.IsPrinted;
                     }
