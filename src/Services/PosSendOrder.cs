@@ -45,12 +45,6 @@ namespace SyteDor.Services
                 if (req.PrinterType is null) {
                     req.PrinterType = PrinterType.EPSON_TM_U220;
                 }
-                var marginTop = req.MarginTop;
-                var marginLeft = req.MarginLeft;
-                var marginRight = req.MarginRight;
-                var marginBottom = req.MarginBottom;
-                var fontSize = req.FontSize;
-
                 // "default" and null both map to Arial, because the Font constructor used while
                 // printing needs a real family name.
                 if (req.Font is null || req.Font == "default")
@@ -274,21 +268,20 @@ namespace SyteDor.Services
                     e.Graphics.DrawString("DELETED", foodArticleFont, Brushes.Black, x, y);
                     y += lineSpacing;
                 }
-                var x2 = x;
-                e.Graphics.DrawString(req.Hotel, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(req.Hotel, foodArticleFont, Brushes.Black, x, y);
                 y += lineSpacing;
-                e.Graphics.DrawString(req.Outlet, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(req.Outlet, foodArticleFont, Brushes.Black, x, y);
                 backgroundArea = new RectangleF(new PointF(x, y), area);
                 e.Graphics.DrawString(req.User, foodArticleFont, Brushes.Black, backgroundArea, rightFormat);
                 y += lineSpacing;
-                e.Graphics.DrawString(DateTime.Now.ToString("dd MMM yyyy, HH:mm:ss"), foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(DateTime.Now.ToString("dd MMM yyyy, HH:mm:ss"), foodArticleFont, Brushes.Black, x, y);
                 backgroundArea = new RectangleF(new PointF(x, y), area);
                 y += lineSpacing;
-                e.Graphics.DrawString("Order ID: " + req.OrderNumber, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString("Order ID: " + req.OrderNumber, foodArticleFont, Brushes.Black, x, y);
                 y += lineSpacing;
-                e.Graphics.DrawString(req.Table, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(req.Table, foodArticleFont, Brushes.Black, x, y);
                 y += lineSpacing;
-                e.Graphics.DrawString($"{req.NumberOfGuest} PAX", foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString($"{req.NumberOfGuest} PAX", foodArticleFont, Brushes.Black, x, y);
                 y += lineSpacing * 2;
 
                 backgroundArea = new RectangleF(new PointF(x, y), area);
@@ -304,8 +297,6 @@ namespace SyteDor.Services
                 float colQtyWidth = 20f;
                 SizeF qtyArea = new SizeF(colQtyWidth, lineHeight);
                 RectangleF backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
-
-                backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
                 e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundQtyArea);
                 e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, x + marginL, y);
                 y += lineSpacing;
@@ -321,13 +312,10 @@ namespace SyteDor.Services
                         backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
                         e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                     }
-                    float articleHeight = 0;
-                    float articleTextHeight = 0;
                     SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
                     // The item name wraps inside the width left after the quantity column, and y
                     // advances by the measured height, so long names take several lines.
-                    articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
-                    articleTextHeight = articleHeight;
+                    float articleTextHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                     SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
                     RectangleF backgroundArticleArea = new RectangleF(new PointF(x + marginL, y), articleArea);
                     e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
@@ -355,11 +343,8 @@ namespace SyteDor.Services
                             backgroundQtyArea = new RectangleF(new PointF(x, y), qtyArea);
                             e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                         }
-                        float articleHeight = 0;
-                        float articleTextHeight = 0;
                         SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
-                        articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
-                        articleTextHeight = articleHeight;
+                        float articleTextHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                         SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
                         RectangleF backgroundArticleArea = new RectangleF(new PointF(x + marginL, y), articleArea);
                         e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
@@ -443,11 +428,10 @@ namespace SyteDor.Services
                                 continue;
 
                             string header = j < startSectionColumns[startSectionCounter].Count ? startSectionColumns[startSectionCounter][j] : "";
-                            Font tmpFont = boldArticleFont;
                             // Bold text is measured with 2.5% extra, so the width fits either
                             // font. For example, a 40 pt measurement gives 41 pt.
-                            float textWidth = e.Graphics.MeasureString(c.txt, tmpFont).Width * 1.025f;
-                            float headerWidth = e.Graphics.MeasureString(header, tmpFont).Width * 1.025f;
+                            float textWidth = e.Graphics.MeasureString(c.txt, boldArticleFont).Width * 1.025f;
+                            float headerWidth = e.Graphics.MeasureString(header, boldArticleFont).Width * 1.025f;
                             if (header != "")
                             {
                                 // A column keeps the widest cell seen so far, but never less than
@@ -562,11 +546,9 @@ namespace SyteDor.Services
                         StringFormat articleFormat = c.alg == "center" ? centerFormat : (c.alg == "right" ? rightFormat : leftFormat);
 
                         SizeF articleArea = new SizeF(colWidth, 0);
-                        // This measures the wrapped height, not the width. The tallest cell in the
-                        // row sets rowHeight, the row's height.
-                        float articleWidth = e.Graphics.MeasureString(txt, articleFont, articleArea).Height;
-
-                        float textHeight = articleWidth;
+                        // The wrapped height of the text. The tallest cell in the row sets
+                        // rowHeight, the row's height.
+                        float textHeight = e.Graphics.MeasureString(txt, articleFont, articleArea).Height;
 
                         if (rowHeight < textHeight)
                         {
@@ -721,21 +703,20 @@ namespace SyteDor.Services
                     e.Graphics.DrawString("DELETED", foodArticleFont, Brushes.Black, marginLeft, y);
                     y += lineSpacing;
                 }
-                var x2 = marginLeft;
-                e.Graphics.DrawString(req.Hotel, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(req.Hotel, foodArticleFont, Brushes.Black, marginLeft, y);
                 y += lineSpacing;
-                e.Graphics.DrawString(req.Outlet, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(req.Outlet, foodArticleFont, Brushes.Black, marginLeft, y);
                 backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
                 e.Graphics.DrawString(req.User, foodArticleFont, Brushes.Black, backgroundArea, rightFormat);
                 y += lineSpacing;
-                e.Graphics.DrawString(DateTime.Now.ToString("dd MMM yyyy, HH:mm:ss"), foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(DateTime.Now.ToString("dd MMM yyyy, HH:mm:ss"), foodArticleFont, Brushes.Black, marginLeft, y);
                 backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
                 y += lineSpacing;
-                e.Graphics.DrawString("Order ID: " + req.OrderNumber, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString("Order ID: " + req.OrderNumber, foodArticleFont, Brushes.Black, marginLeft, y);
                 y += lineSpacing;
-                e.Graphics.DrawString(req.Table, foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString(req.Table, foodArticleFont, Brushes.Black, marginLeft, y);
                 y += lineSpacing;
-                e.Graphics.DrawString($"{req.NumberOfGuest} PAX", foodArticleFont, Brushes.Black, x2, y);
+                e.Graphics.DrawString($"{req.NumberOfGuest} PAX", foodArticleFont, Brushes.Black, marginLeft, y);
                 y += lineSpacing * 2;
 
                 backgroundArea = new RectangleF(new PointF(marginLeft, y), area);
@@ -747,8 +728,6 @@ namespace SyteDor.Services
                 float colQtyWidth = 20f;
                 SizeF qtyArea = new SizeF(colQtyWidth, lineHeight);
                 RectangleF backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
-
-                backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
                 e.Graphics.DrawString("Qty", foodArticleFont, Brushes.Black, backgroundQtyArea);
                 e.Graphics.DrawString("Item", foodArticleFont, Brushes.Black, marginLeft + indent, y);
                 y += lineSpacing;
@@ -763,11 +742,8 @@ namespace SyteDor.Services
                         e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                     }
 
-                    float articleHeight = 0;
-                    float articleTextHeight = 0;
                     SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
-                    articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
-                    articleTextHeight = articleHeight;
+                    float articleTextHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                     SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
                     RectangleF backgroundArticleArea = new RectangleF(new PointF(marginLeft + indent, y), articleArea);
                     e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
@@ -795,11 +771,8 @@ namespace SyteDor.Services
                             backgroundQtyArea = new RectangleF(new PointF(marginLeft, y), qtyArea);
                             e.Graphics.DrawString(item.Qty.ToString(), foodArticleFont, Brushes.Black, backgroundQtyArea);
                         }
-                        float articleHeight = 0;
-                        float articleTextHeight = 0;
                         SizeF articleWidthSize = new SizeF(amountAreaWidth - colQtyWidth, 0);
-                        articleHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
-                        articleTextHeight = articleHeight;
+                        float articleTextHeight = e.Graphics.MeasureString(itemText, foodArticleFont, articleWidthSize).Height;
                         SizeF articleArea = new SizeF(amountAreaWidth - colQtyWidth, articleTextHeight);
                         RectangleF backgroundArticleArea = new RectangleF(new PointF(marginLeft + indent, y), articleArea);
                         e.Graphics.DrawString(itemText, foodArticleFont, Brushes.Black, backgroundArticleArea);
