@@ -86,8 +86,8 @@ namespace SyteDor.Services
 
                 // The reply is matched on this four-character destination+source prefix, not on
                 // the command letter.
-                var ss = d + s;
-                var ddss = ss + checkin;
+                var ddss = d + s;
+                var packetType = ddss + checkin;
                 var room = "R" + request.RoomNumber;
                 var name = "N" + parsedGuestName;
                 // Dates are sent as 12 digits down to the minute. 5 March 2024 14:30 is sent as
@@ -95,17 +95,17 @@ namespace SyteDor.Services
                 var cin = "D" + request.CheckIn.ToString("yyyyMMddHHmm");
                 var cout = "O" + request.CheckOut.ToString("yyyyMMddHHmm");
 
-                byte[] bddss = System.Text.Encoding.ASCII.GetBytes(ddss);
+                byte[] bpacketType = System.Text.Encoding.ASCII.GetBytes(packetType);
                 byte[] broom = System.Text.Encoding.ASCII.GetBytes(room);
                 byte[] bname = System.Text.Encoding.ASCII.GetBytes(name);
                 byte[] bcin = System.Text.Encoding.ASCII.GetBytes(cin);
                 byte[] bcout = System.Text.Encoding.ASCII.GetBytes(cout);
 
-                Console.WriteLine("Sending Create Card: " + ddss + "|" + room + "|" + name + "|" + cin + "|" + cout);
+                Console.WriteLine("Sending Create Card: " + packetType + "|" + room + "|" + name + "|" + cin + "|" + cout);
 
                 // Frame layout: STX, address+command, then R room, N name, D check-in and O
                 // check-out, separated by pipes, then ETX.
-                byte[] bmsg = start.Concat(bddss).Concat(pipe).Concat(broom).Concat(pipe).Concat(bname).Concat(pipe).Concat(bcin).Concat(pipe).Concat(bcout).Concat(stop).ToArray();
+                byte[] bmsg = start.Concat(bpacketType).Concat(pipe).Concat(broom).Concat(pipe).Concat(bname).Concat(pipe).Concat(bcin).Concat(pipe).Concat(bcout).Concat(stop).ToArray();
                 stream.Write(bmsg, 0, bmsg.Length);
 
                 byte[] bdata = new byte[client.ReceiveBufferSize];
@@ -120,7 +120,7 @@ namespace SyteDor.Services
 
                 // checkReturn returns "" both for an unmatched reply and for an unknown status
                 // code. Either way the call counts as a failure.
-                r.Message = checkReturn(data, ss);
+                r.Message = checkReturn(data, ddss);
                 if (r.Message != "successful")
                 {
                     r.Success = false;
@@ -182,16 +182,16 @@ namespace SyteDor.Services
                 var d = GetAddress(request.DestinationAddress);
                 var s = GetAddress(request.SourceAddress);
 
-                var ss = d + s;
+                var ddss = d + s;
 
                 // "E" is the read command. The request frame carries only the address and command.
-                var ddss = ss + "E";
+                var packetType = ddss + "E";
 
-                byte[] bddss = System.Text.Encoding.ASCII.GetBytes(ddss);
+                byte[] bpacketType = System.Text.Encoding.ASCII.GetBytes(packetType);
 
-                Console.WriteLine("Sending Adel Read : " + ddss);
+                Console.WriteLine("Sending Adel Read : " + packetType);
 
-                byte[] bmsg = start.Concat(bddss).Concat(stop).ToArray();
+                byte[] bmsg = start.Concat(bpacketType).Concat(stop).ToArray();
                 stream.Write(bmsg, 0, bmsg.Length);
 
                 byte[] bdata = new byte[client.ReceiveBufferSize];
@@ -199,7 +199,7 @@ namespace SyteDor.Services
 
                 var data = System.Text.Encoding.ASCII.GetString(bdata, 0, br);
                 data = System.Text.RegularExpressions.Regex.Replace(data, "[\x02-\x03]+", string.Empty);
-                r.Message = checkReturn(data, ss);
+                r.Message = checkReturn(data, ddss);
                 // A failed read closes the connection and returns early, so the room and dates are
                 // never parsed.
                 if (r.Message != "successful")
@@ -335,18 +335,18 @@ namespace SyteDor.Services
                 var d = GetAddress(request.DestinationAddress);
                 var s = GetAddress(request.SourceAddress);
 
-                var ss = d + s;
+                var ddss = d + s;
                 // "B" is the checkout command. The frame carries the room as well as the address.
-                var ddss = ss + "B";
+                var packetType = ddss + "B";
 
                 var roomnumber = $"R{request.RoomNumber}";
 
-                byte[] bddss = System.Text.Encoding.ASCII.GetBytes(ddss);
+                byte[] bpacketType = System.Text.Encoding.ASCII.GetBytes(packetType);
                 byte[] broomnumber = System.Text.Encoding.ASCII.GetBytes(roomnumber);
 
-                Console.WriteLine("Sending Adel Checkout : " + ddss + "|" + roomnumber);
+                Console.WriteLine("Sending Adel Checkout : " + packetType + "|" + roomnumber);
 
-                byte[] bmsg = start.Concat(bddss).Concat(pipe).Concat(broomnumber).Concat(stop).ToArray();
+                byte[] bmsg = start.Concat(bpacketType).Concat(pipe).Concat(broomnumber).Concat(stop).ToArray();
                 stream.Write(bmsg, 0, bmsg.Length);
 
                 byte[] bdata = new byte[client.ReceiveBufferSize];
@@ -354,7 +354,7 @@ namespace SyteDor.Services
 
                 var data = System.Text.Encoding.ASCII.GetString(bdata, 0, br);
                 data = System.Text.RegularExpressions.Regex.Replace(data, "[\x02-\x03]+", string.Empty);
-                r.Message = checkReturn(data, ss);
+                r.Message = checkReturn(data, ddss);
                 if (r.Message != "successful")
                 {
                     r.Success = false;

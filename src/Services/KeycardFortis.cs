@@ -115,7 +115,7 @@ namespace SyteDor.Services
                 byte[] fbytes = new byte[tcpClient.ReceiveBufferSize];
                 // A single Read is taken as the whole reply. A reply split across TCP segments is
                 // judged on its first part only.
-                int fbytesRead = networkStream.Read(fbytes, 0, (int)tcpClient.ReceiveBufferSize);
+                int fbytesRead = networkStream.Read(fbytes, 0, tcpClient.ReceiveBufferSize);
                 string receivedData = Encoding.ASCII.GetString(fbytes, 0, fbytesRead);
 
                 response.Message = "Received : " + receivedData;
@@ -194,7 +194,7 @@ namespace SyteDor.Services
                 var commandToSend = STX.Concat(commandBytes).Concat(ETX).ToArray();
                 networkStream.Write(commandToSend, 0, commandToSend.Length);
                 byte[] fbytes = new byte[tcpClient.ReceiveBufferSize];
-                int fbytesRead = networkStream.Read(fbytes, 0, (int)tcpClient.ReceiveBufferSize);
+                int fbytesRead = networkStream.Read(fbytes, 0, tcpClient.ReceiveBufferSize);
                 string receivedData = Encoding.ASCII.GetString(fbytes, 0, fbytesRead);
                 response.Message = "Received : " + receivedData;
 
@@ -378,7 +378,7 @@ namespace SyteDor.Services
                 networkStream.Write(commandToSend, 0, commandToSend.Length);
 
                 byte[] fbytes = new byte[tcpClient.ReceiveBufferSize];
-                int fbytesRead = networkStream.Read(fbytes, 0, (int)tcpClient.ReceiveBufferSize);
+                int fbytesRead = networkStream.Read(fbytes, 0, tcpClient.ReceiveBufferSize);
                 string receivedData = Encoding.ASCII.GetString(fbytes, 0, fbytesRead);
 
                 response.Message = "Received : " + receivedData;

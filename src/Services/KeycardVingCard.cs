@@ -60,7 +60,7 @@ namespace SyteDor.Services
                         // Room, guest names and dates go into fixed two-letter field tags. JR1 is
                         // only added when joining, and the card count is at least 1, so 0 or a
                         // negative count sends NC1.
-                        string _packet = $"CCA;EA{request.DestinationAddress};" +
+                        string command = $"CCA;EA{request.DestinationAddress};" +
                             $"GR{StripDelimiters(request.RoomNumber)};" +
                             $"CI{request.CheckIn.ToString("yyyyMMddHHmm")};" +
                             $"UF{StripDelimiters(firstname)};" +
@@ -70,7 +70,7 @@ namespace SyteDor.Services
                             $"NC{(request.NumberOfCard < 2 ? 1 : request.NumberOfCard)};" +
                             $"AM1;";
 
-                        byte[] packet = Encoding.ASCII.GetBytes(_packet);
+                        byte[] packet = Encoding.ASCII.GetBytes(command);
                         stream.Write(packet, 0, packet.Length);
                         stream.Write(ETX, 0, 1);
 
@@ -138,12 +138,12 @@ namespace SyteDor.Services
                     {
                         // Read sends both the destination and source addresses, while Create sends
                         // only the destination.
-                        string _packet = $"CCB" +
+                        string command = $"CCB" +
                             $";EA{request.DestinationAddress}" +
                             $";TA{request.SourceAddress}" +
                             $";AM1";
 
-                        byte[] packet = Encoding.ASCII.GetBytes(_packet);
+                        byte[] packet = Encoding.ASCII.GetBytes(command);
                         stream.Write(packet, 0, packet.Length);
                         stream.Write(ETX, 0, 1);
 
@@ -231,12 +231,12 @@ namespace SyteDor.Services
                     {
                         // Checkout always addresses EA0 and selects the card by room number, not
                         // by the request's addresses.
-                        string _packet = $"CCG" +
+                        string command = $"CCG" +
                             $";EA0" +
                             $";GR{StripDelimiters(request.RoomNumber)}" +
                             $";AM1";
 
-                        byte[] packet = Encoding.ASCII.GetBytes(_packet);
+                        byte[] packet = Encoding.ASCII.GetBytes(command);
                         stream.Write(packet, 0, packet.Length);
                         stream.Write(ETX, 0, 1);
 
