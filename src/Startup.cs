@@ -168,8 +168,7 @@ public class Startup
         // so anything that verifies these tokens must derive the key the same way or signatures
         // will not match.
         var secret = Encoding.Unicode.GetBytes(JWTSecret);
-        string token = JWT.Encode(payload, secret, Jose.JwsAlgorithm.HS256);
-        return token;
+        return JWT.Encode(payload, secret, Jose.JwsAlgorithm.HS256);
     }
     public async void Configure(IApplicationBuilder app, IWebHostEnvironment env)
     {

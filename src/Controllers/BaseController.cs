@@ -40,8 +40,7 @@ namespace SyteDor.Controllers
         public static string CreateToken(object payload)
         {
             byte[] secretKey = Encoding.Unicode.GetBytes(JWTSecret);
-            string token = JWT.Encode(payload, secretKey, JwsAlgorithm.HS256);
-            return token;
+            return JWT.Encode(payload, secretKey, JwsAlgorithm.HS256);
         }
 
         public static Dictionary<string, object> DecodeToken(string token)

@@ -148,18 +148,15 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse OnIndoCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardOnindo.Create(request);
-            return res;
+            return KeycardOnindo.Create(request);
         }
         private KeyCardReadResponse OnIndoRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardOnindo.Read(request);
-            return res;
+            return KeycardOnindo.Read(request);
         }
         private KeyCardResponse OnIndoCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardOnindo.Checkout(request);
-            return res;
+            return KeycardOnindo.Checkout(request);
         }
 
         #endregion
@@ -168,20 +165,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse VingCardCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardVingCard.Create(request);
-            return res;
+            return KeycardVingCard.Create(request);
         }
         
         private KeyCardResponse VingCardCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardVingCard.Checkout(request);
-            return res;
+            return KeycardVingCard.Checkout(request);
         }
         
         private KeyCardReadResponse VingCardRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardVingCard.Read(request);
-            return res;
+            return KeycardVingCard.Read(request);
         }
 
         #endregion
@@ -190,20 +184,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse OnityCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardOnity.Create(request);
-            return res;
+            return KeycardOnity.Create(request);
         }
 
         private KeyCardReadResponse OnityRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardOnity.Read(request);
-            return res;
+            return KeycardOnity.Read(request);
         }
 
         private KeyCardResponse OnityCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardOnity.Checkout(request);
-            return res;
+            return KeycardOnity.Checkout(request);
         }
         
         #endregion
@@ -211,20 +202,17 @@ namespace SyteDor.Controllers
         #region Adel
         private KeyCardResponse AdelCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardAdel.Create(request);
-            return res;
+            return KeycardAdel.Create(request);
         }
 
         private KeyCardReadResponse AdelRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardAdel.Read(request);
-            return res;
+            return KeycardAdel.Read(request);
         }
 
         private KeyCardResponse AdelCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardAdel.Checkout(request);
-            return res;
+            return KeycardAdel.Checkout(request);
         }
 
         #endregion
@@ -233,20 +221,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse FortisCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardFortis.Create(request);
-            return res;
+            return KeycardFortis.Create(request);
         }
 
         private KeyCardReadResponse FortisRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardFortis.Read(request);
-            return res;
+            return KeycardFortis.Read(request);
         }
 
         private KeyCardResponse FortisCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardFortis.Checkout(request);
-            return res;
+            return KeycardFortis.Checkout(request);
         }
 
 
@@ -256,20 +241,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse SyronCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardSyron.Create(request);
-            return res;
+            return KeycardSyron.Create(request);
         }
 
         private KeyCardReadResponse SyronRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardSyron.Read(request);
-            return res;
+            return KeycardSyron.Read(request);
         }
         
         private KeyCardResponse SyronCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardSyron.Checkout(request);
-            return res;
+            return KeycardSyron.Checkout(request);
         }
 
 
@@ -279,20 +261,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse DekksonCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardDekkson.Create(request);
-            return res;
+            return KeycardDekkson.Create(request);
         }
 
         private KeyCardReadResponse DekksonRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardDekkson.Read(request);
-            return res;
+            return KeycardDekkson.Read(request);
         }
 
         private KeyCardResponse DekksonCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardDekkson.Checkout(request);
-            return res;
+            return KeycardDekkson.Checkout(request);
         }
 
         #endregion
@@ -302,20 +281,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse FortisJvdCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardFortisJvd.Create(request, false);
-            return res;
+            return KeycardFortisJvd.Create(request, false);
         }
 
         private KeyCardReadResponse FortisJvdRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardFortisJvd.Read(request, false);
-            return res;
+            return KeycardFortisJvd.Read(request, false);
         }
 
         private KeyCardResponse FortisJvdCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardFortisJvd.Checkout(request, false);
-            return res;
+            return KeycardFortisJvd.Checkout(request, false);
         }
 
 
@@ -326,20 +302,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse DelunsCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardDeluns.Create(request);
-            return res;
+            return KeycardDeluns.Create(request);
         }
 
         private KeyCardReadResponse DelunsRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardDeluns.Read(request);
-            return res;
+            return KeycardDeluns.Read(request);
         }
 
         private KeyCardResponse DelunsCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardDeluns.Checkout(request);
-            return res;
+            return KeycardDeluns.Checkout(request);
         }
         
         #endregion
@@ -348,20 +321,17 @@ namespace SyteDor.Controllers
 
         private KeyCardResponse VentazaCreate(KeyCardRequest request)
         {
-            KeyCardResponse res = KeycardVentaza.Create(request);
-            return res;
+            return KeycardVentaza.Create(request);
         }
 
         private KeyCardReadResponse VentazaRead(KeyCardReadRequest request)
         {
-            KeyCardReadResponse res = KeycardVentaza.Read(request);
-            return res;
+            return KeycardVentaza.Read(request);
         }
 
         private KeyCardResponse VentazaCheckout(KeyCardCheckoutRequest request)
         {
-            KeyCardResponse res = KeycardVentaza.Checkout(request);
-            return res;
+            return KeycardVentaza.Checkout(request);
         }
 
         #endregion

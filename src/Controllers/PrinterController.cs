@@ -47,12 +47,11 @@ namespace SyteDor.Controllers
         public void Base64Image(PrintRequest req)
         {
             using var pd = new PrintDocument();
-            using var image = LoadImage(req.base64_image.ToString().Substring(22));
+            using var image = LoadImage(req.base64_image.Substring(22));
             pd.PrinterSettings.PrinterName = req.printer_name;
             pd.PrintPage += delegate(object sender, PrintPageEventArgs args)
             {
-                Graphics Graph = args.Graphics;
-                Graph.DrawImage(image, args.MarginBounds);
+                args.Graphics.DrawImage(image, args.MarginBounds);
             };
 
             pd.Print();
@@ -62,9 +61,7 @@ namespace SyteDor.Controllers
             var bytes = Convert.FromBase64String(base64Image);
             // The stream stays open as long as the image: GDI+ reads the image from it while it is
             // drawn. A MemoryStream holds no handle, so the collector takes it with the image.
-            Image image = Image.FromStream(new MemoryStream(bytes));
-
-            return image;
+            return Image.FromStream(new MemoryStream(bytes));
         }
 
         [HttpPost("pos-print-bill")]

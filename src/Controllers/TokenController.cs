@@ -24,11 +24,7 @@ namespace SyteDor.Controllers
             var tokenJson = DecodeToken(Request.Headers["token"]);
             
             // Get the caller's own tokens from the database; a caller without a token has none.
-            var tokens = new List<Token>();
-
-            tokens = Db.Table<Token>().ToList().FindAll(t => IsOwnedBy(t, tokenJson));
-            
-            return tokens;
+            return Db.Table<Token>().ToList().FindAll(t => IsOwnedBy(t, tokenJson));
         }
 
         [HttpDelete("v1")]

@@ -196,8 +196,7 @@ namespace SyteDor.Services
         private static int config()
         {
             short lockType = 5;
-            int ret = KeycardDekkson.TP_Configuration(lockType);
-            return ret;
+            return TP_Configuration(lockType);
         }
     }
 }

@@ -209,8 +209,7 @@ namespace SyteDor.Services
         {
             // Lock type 5 is passed on every call, before each operation.
             short lockType = 5;
-            int ret = KeycardDeluns.TP_Configuration(lockType);
-            return ret;
+            return TP_Configuration(lockType);
         }
     }
 }
