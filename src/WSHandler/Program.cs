@@ -137,9 +137,7 @@ namespace SyteDor.WSHandler
                             return;
                         }
                         
-                        string refreshTokenRespJsonString = "";
-                        string refreshTokenRespData = await refreshTokenResp.Content.ReadAsStringAsync();
-                        refreshTokenRespJsonString = refreshTokenRespData;
+                        string refreshTokenRespJsonString = await refreshTokenResp.Content.ReadAsStringAsync();
 
                         PMSBackendRefreshTokenResp refreshTokenRespDeserialized = JsonConvert.DeserializeObject<PMSBackendRefreshTokenResp>(refreshTokenRespJsonString);
 
@@ -192,9 +190,7 @@ namespace SyteDor.WSHandler
                         return;
                     }
                     
-                    string agentTaskListRespJsonString = "";
-                    string agentTaskListRespData = await agentTaskListResp.Content.ReadAsStringAsync();
-                    agentTaskListRespJsonString = agentTaskListRespData;
+                    string agentTaskListRespJsonString = await agentTaskListResp.Content.ReadAsStringAsync();
                     
                     Console.Write(agentTaskListRespJsonString);
                     _logger.Info(agentTaskListRespJsonString);
@@ -375,12 +371,12 @@ namespace SyteDor.WSHandler
                                     // t = 3 unsubscribes first so a repeat Init does not leave a
                                     // duplicate subscription on the same channel, then t = 2
                                     // subscribes again.
-                                    WSPayload sendObj = new WSPayload(){
+                                    WSPayload unsubscribeObj = new WSPayload(){
                                         t = 3,
                                         e = $"{agentTask}"
                                     };
 
-                                    string jsonStringUnsub = JsonConvert.SerializeObject(sendObj);
+                                    string jsonStringUnsub = JsonConvert.SerializeObject(unsubscribeObj);
                                     // The half-second pauses keep the unsubscribe and subscribe
                                     // apart and in order; the same pattern with 250 ms follows for
                                     // the ping channel.
@@ -390,12 +386,12 @@ namespace SyteDor.WSHandler
                                     Console.WriteLine("Unsubscription sent");
                                     _logger.Info("Unsubscription sent");
 
-                                    WSPayload sendObj2 = new WSPayload(){
+                                    WSPayload subscribeObj = new WSPayload(){
                                         t = 2,
                                         e = $"{agentTask}"
                                     };
 
-                                    string jsonString = JsonConvert.SerializeObject(sendObj2);
+                                    string jsonString = JsonConvert.SerializeObject(subscribeObj);
                                     var data = Encoding.UTF8.GetBytes(jsonString);
                                     await Task.Delay(500); // Allowing 'Subscribe' start
 
@@ -410,24 +406,24 @@ namespace SyteDor.WSHandler
 
                             // The ping channel is set up the same way as the tasks: unsubscribe (t
                             // = 3), then subscribe (t = 2).
-                            WSPayload sendPingObj = new WSPayload(){
+                            WSPayload unsubscribePingObj = new WSPayload(){
                                 t = 3,
                                 e = $"{pingString}"
                             };
 
-                            string jsonStringPing = JsonConvert.SerializeObject(sendPingObj);
+                            string jsonStringPing = JsonConvert.SerializeObject(unsubscribePingObj);
                             await Task.Delay(250);
                             clientWs.Send(jsonStringPing);
                                 
                             Console.WriteLine("Unsubscription Ping sent");
                             _logger.Info("Unsubscription Ping sent");
 
-                            WSPayload sendPingObj2 = new WSPayload(){
+                            WSPayload subscribePingObj = new WSPayload(){
                                 t = 2,
                                 e = $"{pingString}"
                             };
 
-                            string jsonStringPingAck = JsonConvert.SerializeObject(sendPingObj2);
+                            string jsonStringPingAck = JsonConvert.SerializeObject(subscribePingObj);
                             var pingData = Encoding.UTF8.GetBytes(jsonStringPingAck);
                             await Task.Delay(250); // Allowing 'Subscribe' start
 
@@ -443,7 +439,7 @@ namespace SyteDor.WSHandler
                                 await Task.Run(async () => {
                                     // The message is sent with t = 1 on the ping channel, with m
                                     // holding a content object whose t is the channel name.
-                                    WSPayload sendObj3 = new WSPayload(){
+                                    WSPayload pingObj = new WSPayload(){
                                         t = 1,
                                         e = $"{pingString}",
                                         m = JsonConvert.SerializeObject(new WSContentObj(){
@@ -451,7 +447,7 @@ namespace SyteDor.WSHandler
                                         })
                                     };
 
-                                    string jsonString = JsonConvert.SerializeObject(sendObj3);
+                                    string jsonString = JsonConvert.SerializeObject(pingObj);
                                     var data = Encoding.UTF8.GetBytes(jsonString);
                                     await Task.Delay(120000);
 
